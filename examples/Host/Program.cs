@@ -1,14 +1,42 @@
 using System;
+using System.Globalization;
+using DifficultyIndex = RoR2.DifficultyIndex;
+using UnityEngine;
 
 namespace DALVEVIK.Host
 {
+    /// <summary>
+    /// dotnet run --project examples/Host -- [inputs]. Inputs, played in order, each followed by a status line:
+    /// loadout:spear|longsword|hammer, primary|secondary|utility|special[:seconds held], jump, key:V, wait:seconds,
+    /// win:Easy|Normal|Hard, obliterate:Easy|Normal|Hard.
+    /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
-            var host = new GameHost();
-            host.StartPlugin();
-            Console.WriteLine($"Plug-in started: {host.Log.Count} log lines.");
+            GameHost host = GameHost.Shared;
+            foreach (string line in host.CharacterSelect()) Console.WriteLine(line);
+            host.StartRun();
+            Console.WriteLine(host.Status());
+            foreach (string input in args)
+            {
+                string[] parts = input.Split(':');
+                string value = parts.Length > 1 ? parts[1] : null;
+                float seconds = value != null && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float s) ? s : 0f;
+                switch (parts[0])
+                {
+                    case "loadout": host.Choose(value); host.Step(GameHost.Tick); break;
+                    case "wait": host.Step(seconds); break;
+                    case "key": host.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), value, true)); break;
+                    case "win":
+                    case "obliterate":
+                        host.EndRun(parts[0] == "obliterate", (DifficultyIndex)Enum.Parse(typeof(DifficultyIndex), value ?? "Normal", true));
+                        Console.WriteLine($"mastery skin unlocked: {host.User.userProfile.HasUnlockable(ObbeZo.Survivors.DALVEVIK.DALVEVIKUnlockables.masterySkinUnlockableDef)}");
+                        break;
+                    default: host.Hold(parts[0], seconds); break;
+                }
+                Console.WriteLine($"> {input}: {host.Status()}");
+            }
             return 0;
         }
     }

@@ -220,7 +220,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			// The golden chaser follows the moon until 82% of the way, then blends into the roof
 			// point (0, 5.6, 0). Negative progress extends the path along (0, -90, 58); at
 			// progress -.1 that adds (0, 9, -5.8).
-			if (radiant) { float along = Mathf.Clamp01(progress), bowl = Mathf.Sin(along * Mathf.PI); Vector3 chase = DALVEVIKTwinDragonStrike.MoonCenter(along) + chaseAnchor + new Vector3(-19f * bowl + 15f * Mathf.Sin(along * 6) * bowl, Mathf.Lerp(83f, -12f, along * along), Mathf.Lerp(50f, -1f, along)), roof = new Vector3(0, 5.6f, 0); float duel = Mathf.SmoothStep(0, 1, (along - .82f) / .18f); return Vector3.Lerp(chase, roof, duel) + new Vector3(0, -90, 58) * Mathf.Min(0, progress); }
+			if (radiant) { float along = Mathf.Clamp01(progress), bowl = Mathf.Sin(along * Mathf.PI); Vector3 chase = DALVEVIKTwinDragonStrike.MoonCenter(along) + chaseAnchor + new Vector3(-19f * bowl + 15f * Mathf.Sin(along * 6) * bowl, Mathf.Lerp(83f, -12f, along * along), Mathf.Lerp(50f, -1f, along)), roof = new Vector3(0, 5.6f, 0); float duet = Mathf.SmoothStep(0, 1, (along - .82f) / .18f); return Vector3.Lerp(chase, roof, duet) + new Vector3(0, -90, 58) * Mathf.Min(0, progress); }
 			// side is +1 for storm and -1 for fire, so the two chasers circle on opposite sides
 			// and meet at the roof point after 88%.
 			float side = lightning ? 1f : -1f, t = Mathf.Clamp01(progress), undulation = Mathf.Sin(t * 5.8f + (lightning ? .86f : .15f)) * Mathf.Sin(t * Mathf.PI); Vector3 circle = DALVEVIKTwinDragonStrike.MoonCenter(t) + chaseAnchor;

@@ -90,7 +90,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
                         coefficient,
                         source,
                         RollCrit(),
-                        inflictCharge: true,
+                        shock: true,
                         force,
                         1,
                         360);

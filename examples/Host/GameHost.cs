@@ -19,6 +19,8 @@ namespace DALVEVIK.Host
         /// <summary>How far in front of DALVEVIK each target stands, in metres.</summary>
         public static readonly float[] TargetDistances = { 3f, 8f, 20f, 45f };
         public const float TargetHealth = 1000000f;
+        /// <summary>Golem-sized: DALVEVIK's model is scaled to 146 %, and the spear cuts pass above a man-sized target.</summary>
+        public const float TargetHeight = 3.6f;
 
         private static GameHost shared;
         public readonly List<string> Log = new List<string>();
@@ -117,10 +119,10 @@ namespace DALVEVIK.Host
             var health = target.AddComponent<HealthComponent>();
             var hurtBox = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
             hurtBox.transform.SetParent(target.transform, false);
-            hurtBox.transform.localPosition = Vector3.up;
+            hurtBox.transform.localPosition = Vector3.up * TargetHeight / 2f;
             var collider = hurtBox.AddComponent<CapsuleCollider>();
-            collider.radius = 0.5f;
-            collider.height = 2f;
+            collider.radius = 0.8f;
+            collider.height = TargetHeight;
             hurtBox.AddComponent<HurtBox>().healthComponent = health;
             body.RecalculateStats();
             health.health = body.maxHealth;

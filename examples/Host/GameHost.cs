@@ -89,6 +89,7 @@ namespace DALVEVIK.Host
             Master = new GameObject("DALVEVIKMaster").AddComponent<CharacterMaster>();
             Master.bodyPrefab = Survivor.bodyPrefab;
             Body = Master.SpawnBody(Vector3.zero, Quaternion.identity);
+            Body.isPlayerControlled = true;
             User.cachedBody = Body;
             Hud = new GameObject("HUD").AddComponent<HUD>();
             Hud.targetMaster = Master;

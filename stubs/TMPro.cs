@@ -4,8 +4,8 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Left = 4097, Center = 4098 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 4097 }
+    public enum TextOverflowModes { Ellipsis = 1 }
 
     public partial class TMP_FontAsset : ScriptableObject { }
 

@@ -62,7 +62,7 @@ namespace DALVEVIK.Host
         public IEnumerable<string> CharacterSelect()
         {
             if (!Survivor) { yield return "No DALVEVIK survivor was registered."; yield break; }
-            yield return $"{Language.GetString(Survivor.displayNameToken)}: {Language.GetString(Survivor.descriptionToken).Split('\n')[0]}";
+            yield return $"{Language.GetString(Survivor.displayNameToken)}: {Language.GetString(Survivor.descriptionToken).Split('\n', '<')[0]}";
             GameObject prefab = Survivor.bodyPrefab;
             var body = prefab.GetComponent<CharacterBody>();
             yield return $"  subtitle: {Language.GetString(body.subtitleNameToken)}";

@@ -7,7 +7,7 @@ using UnityEngine.Networking;
 namespace EntityStates
 {
     /// SpawnStop is not in the game's enum; the project needs it above PrioritySkill.
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, SpawnStop, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, SpawnStop = 4, Death = 7 }
 
     [Serializable]
     public partial struct SerializableEntityStateType
@@ -30,7 +30,6 @@ namespace EntityStates
         public InputBankTest inputBank => Get<InputBankTest>();
         public CameraTargetParams cameraTargetParams => Get<CameraTargetParams>();
         public SkillLocator skillLocator => Get<SkillLocator>();
-        public HealthComponent healthComponent => Get<HealthComponent>();
         public ModelLocator modelLocator => Get<ModelLocator>();
         private T Get<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
 
@@ -91,16 +90,6 @@ namespace EntityStates
     public partial class BaseSkillState : BaseState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-
-        protected bool IsKeyDownAuthority()
-        {
-            var skills = skillLocator;
-            var input = inputBank;
-            if (!isAuthority || !skills || !input || !activatorSkillSlot) return false;
-            var slot = activatorSkillSlot;
-            return slot == skills.primary ? input.skill1.down : slot == skills.secondary ? input.skill2.down
-                : slot == skills.utility ? input.skill3.down : slot == skills.special && input.skill4.down;
-        }
     }
 
     /// The body's main state; stands in for the player controller too: walks (the motor accelerates toward

@@ -4,6 +4,5 @@ namespace R2API
     public static partial class LanguageAPI
     {
         public static void Add(string key, string value) => RoR2.Language.SetString(key, value);
-        public static void Add(string key, string value, string language) => RoR2.Language.SetString(key, value);
     }
 }

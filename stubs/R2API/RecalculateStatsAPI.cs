@@ -34,5 +34,5 @@ namespace R2API
 namespace R2API.Utils
 {
     /// Present so that `using R2API.Utils;` in src resolves; nothing in it is used.
-    public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
+    public enum CompatibilityLevel { }
 }

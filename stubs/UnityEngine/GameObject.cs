@@ -86,7 +86,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
 
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
@@ -103,7 +102,6 @@ namespace UnityEngine
             get => enabledValue;
             set { if (enabledValue == value) return; enabledValue = value; Engine.Sync(this); }
         }
-        public bool isActiveAndEnabled => enabledValue && gameObject.activeInHierarchy;
     }
 
     public partial class MonoBehaviour : Behaviour { }

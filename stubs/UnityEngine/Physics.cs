@@ -12,14 +12,11 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public partial class Rigidbody : Component
     {
-        public bool useGravity = true, isKinematic;
-        public Vector3 velocity, angularVelocity;
-        public float mass = 1f;
+        public bool useGravity = true;
     }
 
     /// World-space shapes come from the transform (position, rotation, lossy scale).
@@ -32,7 +29,6 @@ namespace UnityEngine
         /// +Infinity when it never does, -1 when it already overlaps at o (Unity ignores those colliders).
         internal abstract float Sweep(Vector3 o, Vector3 d, float r, out Vector3 normal);
         public abstract Vector3 ClosestPoint(Vector3 position);
-        public abstract Bounds bounds { get; }
 
         internal static float MaxAbs(float a, float b) => Mathf.Max(Mathf.Abs(a), Mathf.Abs(b));
         internal static float At(Vector3 v, int axis) => axis == 0 ? v.x : axis == 1 ? v.y : v.z;
@@ -74,7 +70,6 @@ namespace UnityEngine
             float radius = WorldRadius;
             return offset.magnitude <= radius ? p : c + offset.normalized * radius;
         }
-        public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
     }
 
     /// Axis-aligned in the collider's local frame (with scale).
@@ -113,17 +108,6 @@ namespace UnityEngine
             local = new Vector3(Mathf.Clamp(local.x, -Mathf.Abs(half.x), Mathf.Abs(half.x)),
                 Mathf.Clamp(local.y, -Mathf.Abs(half.y), Mathf.Abs(half.y)), Mathf.Clamp(local.z, -Mathf.Abs(half.z), Mathf.Abs(half.z)));
             return transform.TransformPoint(local + center);
-        }
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 half = size * 0.5f;
-                var b = new Bounds(transform.TransformPoint(center - half), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(center + new Vector3((i & 1) != 0 ? half.x : -half.x, (i & 2) != 0 ? half.y : -half.y, (i & 4) != 0 ? half.z : -half.z)));
-                return b;
-            }
         }
     }
 
@@ -173,23 +157,12 @@ namespace UnityEngine
             Vector3 q = ClosestOnSegment(p, a, b), offset = p - q;
             return offset.magnitude <= r ? p : q + offset.normalized * r;
         }
-        public override Bounds bounds
-        {
-            get
-            {
-                Shape(out Vector3 a, out Vector3 b, out float r);
-                var bounds = new Bounds(a, Vector3.one * (2f * r));
-                bounds.Encapsulate(b + Vector3.one * r);
-                bounds.Encapsulate(b - Vector3.one * r);
-                return bounds;
-            }
-        }
     }
 
     /// Queries against the enabled colliders on active scene objects, filtered by layer bit and trigger flag.
     public static partial class Physics
     {
-        public const int DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5;
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -224,15 +197,6 @@ namespace UnityEngine
             var centers = new Vector3[count];
             for (int i = 0; i < count; i++) centers[i] = Vector3.Lerp(point1, point2, i / (count - 1f));
             return First(Cast(centers, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var found = new List<Collider>();
-            foreach (Collider c in Scene(layerMask, queryTriggerInteraction))
-                if ((c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) found.Add(c);
-            return found.ToArray();
         }
 
         static IEnumerable<Collider> Scene(int layerMask, QueryTriggerInteraction query)

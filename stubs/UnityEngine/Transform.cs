@@ -12,10 +12,7 @@ namespace UnityEngine
         internal Vector3 localPositionValue, localScaleValue = Vector3.one;
         internal Quaternion localRotationValue = Quaternion.identity;
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentTransform is not null) t = t.parentTransform; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         /// A direct child by name, or a path of names separated by '/'.
@@ -33,7 +30,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (ReferenceEquals(parent, this) || parent is not null && parent.IsChildOf(this)) return;
@@ -59,7 +55,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
         public Quaternion localRotation { get => localRotationValue; set => localRotationValue = value; }
         public Vector3 localScale { get => localScaleValue; set => localScaleValue = value; }
-        public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotationValue = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -71,7 +66,6 @@ namespace UnityEngine
             get => parentTransform is null ? localRotationValue : parentTransform.rotation * localRotationValue;
             set => localRotationValue = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentTransform is null ? localScaleValue : Vector3.Scale(parentTransform.lossyScale, localScaleValue);
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -107,26 +101,6 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public Matrix4x4 localToWorldMatrix
-        {
-            get
-            {
-                Matrix4x4 local = Matrix4x4.TRS(localPositionValue, localRotationValue, localScaleValue);
-                return parentTransform is null ? local : parentTransform.localToWorldMatrix * local;
-            }
-        }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 direction = worldPosition - position;
-            if (direction.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(direction, worldUp);
-        }
-        public void Rotate(Vector3 eulers) => localRotationValue *= Quaternion.Euler(eulers);
-        public void Rotate(Vector3 axis, float angle) => localRotationValue *= Quaternion.AngleAxis(angle, axis);
 
         /// Component-wise division; a zero scale axis maps to zero instead of infinity.
         static Vector3 Divide(Vector3 v, Vector3 s) =>

@@ -11,9 +11,5 @@ namespace UnityEngine.UI
 
     public partial class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        [field: SerializeField] public Sprite sprite { get; set; }
-        [field: SerializeField] public Type type { get; set; }
-        [field: SerializeField] public float fillAmount { get; set; } = 1f;
     }
 }

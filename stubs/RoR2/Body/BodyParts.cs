@@ -11,7 +11,6 @@ namespace RoR2
         {
             public bool down, wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
         }
 
         /// The host sets down; wasDown follows it at the end of each step, so justPressed lasts one step.
@@ -134,7 +133,6 @@ namespace RoR2
     public partial class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform, modelBaseTransform;
-        public bool autoUpdateModelTransform = true;
     }
 
     public partial class CharacterModel : MonoBehaviour
@@ -145,7 +143,6 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
         }
 
         public CharacterBody body;
@@ -158,59 +155,5 @@ namespace RoR2
     public partial class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>();
-        public int currentSkinIndex = -1;
-
-        /// Applies the skin's base skins, then its renderer infos (materials), object activations and mesh
-        /// replacements. The skin refers to objects under its rootObject; they are found here by path.
-        public void ApplySkin(int skinIndex)
-        {
-            if (skins == null || skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
-            Apply(skins[skinIndex]);
-            currentSkinIndex = skinIndex;
-        }
-
-        private void Apply(SkinDef skin)
-        {
-            foreach (var b in skin.baseSkins ?? Array.Empty<SkinDef>()) if (b) Apply(b);
-            var p = skin.skinDefParams;
-            var infos = p && p.rendererInfos != null && p.rendererInfos.Length > 0 ? p.rendererInfos : skin.rendererInfos;
-            var model = GetComponent<CharacterModel>();
-            if (infos != null && infos.Length > 0)
-            {
-                var mapped = new CharacterModel.RendererInfo[infos.Length];
-                for (int i = 0; i < infos.Length; i++)
-                {
-                    mapped[i] = infos[i];
-                    mapped[i].renderer = Find(skin, infos[i].renderer);
-                    if (mapped[i].renderer && infos[i].defaultMaterial) mapped[i].renderer.sharedMaterial = infos[i].defaultMaterial;
-                }
-                if (model) model.baseRendererInfos = mapped;
-            }
-            if (!p) return;
-            foreach (var a in p.gameObjectActivations ?? Array.Empty<SkinDefParams.GameObjectActivation>())
-            {
-                var go = a.gameObject ? Find(skin, a.gameObject.transform) : null;
-                if (go) go.gameObject.SetActive(a.shouldActivate);
-            }
-            foreach (var m in p.meshReplacements ?? Array.Empty<SkinDefParams.MeshReplacement>())
-            {
-                var r = Find(skin, m.renderer);
-                if (r is SkinnedMeshRenderer smr) smr.sharedMesh = m.mesh;
-                else if (r && r.GetComponent<MeshFilter>() is MeshFilter f && f) f.sharedMesh = m.mesh;
-            }
-        }
-
-        /// The object itself when it is under this model, else the one at the same path below this model.
-        private T Find<T>(SkinDef skin, T target) where T : Component
-        {
-            if (!target) return null;
-            if (target.transform.IsChildOf(transform)) return target;
-            var root = skin.rootObject ? skin.rootObject.transform : null;
-            if (!root || !target.transform.IsChildOf(root)) return null;
-            string path = "";
-            for (var t = target.transform; t != root; t = t.parent) path = path.Length == 0 ? t.name : t.name + "/" + path;
-            var found = path.Length == 0 ? transform : transform.Find(path);
-            return found ? found.GetComponent<T>() : null;
-        }
     }
 }

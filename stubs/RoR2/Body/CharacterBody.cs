@@ -41,13 +41,12 @@ namespace RoR2
         public bool hasEffectiveAuthority => true;
 
         private TeamComponent team; private HealthComponent health; private SkillLocator skills; private InputBankTest input;
-        private CharacterMotor motor; private CharacterDirection direction; private ModelLocator models;
+        private CharacterMotor motor; private ModelLocator models;
         public TeamComponent teamComponent => team ? team : team = GetComponent<TeamComponent>();
         public HealthComponent healthComponent => health ? health : health = GetComponent<HealthComponent>();
         public SkillLocator skillLocator => skills ? skills : skills = GetComponent<SkillLocator>();
         public InputBankTest inputBank => input ? input : input = GetComponent<InputBankTest>();
         public CharacterMotor characterMotor => motor ? motor : motor = GetComponent<CharacterMotor>();
-        public CharacterDirection characterDirection => direction ? direction : direction = GetComponent<CharacterDirection>();
         public ModelLocator modelLocator => models ? models : models = GetComponent<ModelLocator>();
 
         /// The body's origin is the centre of its capsule, as in the game.
@@ -66,7 +65,6 @@ namespace RoR2
 
         public int GetBuffCount(BuffIndex index) => Buffs.TryGetValue(index, out int n) ? n : 0;
         public int GetBuffCount(BuffDef def) => def ? GetBuffCount(def.buffIndex) : 0;
-        public bool HasBuff(BuffIndex index) => GetBuffCount(index) > 0;
         public bool HasBuff(BuffDef def) => GetBuffCount(def) > 0;
 
         public void SetBuffCount(BuffIndex index, int count)
@@ -78,9 +76,7 @@ namespace RoR2
             statsDirty = true;
         }
         public void AddBuff(BuffIndex index) => SetBuffCount(index, GetBuffCount(index) + 1);
-        public void AddBuff(BuffDef def) { if (def && (def.canStack || !HasBuff(def))) AddBuff(def.buffIndex); }
         public void RemoveBuff(BuffIndex index) => SetBuffCount(index, GetBuffCount(index) - 1);
-        public void RemoveBuff(BuffDef def) { if (def) RemoveBuff(def.buffIndex); }
         /// Not in the game (it has AddTimedBuffAuthority); here the authority is this machine.
         public void AddBuffAuthority(BuffIndex index) => AddBuff(index);
         public void RemoveBuffAuthority(BuffIndex index) => RemoveBuff(index);
@@ -182,7 +178,7 @@ namespace RoR2
         }
     }
 
-    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Lunar, Void, Count }
+    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Count = 5 }
 
     public partial class TeamComponent : MonoBehaviour
     {
@@ -193,12 +189,10 @@ namespace RoR2
     public partial struct TeamMask
     {
         public byte a;
-        public static TeamMask none => default;
         public static TeamMask all => new TeamMask { a = (1 << (int)TeamIndex.Count) - 1 };
         public static TeamMask allButNeutral { get { var m = all; m.RemoveTeam(TeamIndex.Neutral); return m; } }
 
         public bool HasTeam(TeamIndex team) => team >= 0 && team < TeamIndex.Count && (a & (1 << (int)team)) != 0;
-        public void AddTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a |= (byte)(1 << (int)team); }
         public void RemoveTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a &= (byte)~(1 << (int)team); }
         /// Every team except neutral and the given one.
         public static TeamMask GetEnemyTeams(TeamIndex team) { var m = allButNeutral; m.RemoveTeam(team); return m; }
@@ -210,7 +204,6 @@ namespace RoR2
         public TeamIndex teamIndex = TeamIndex.Player;
         private CharacterBody body;
 
-        public CharacterBody GetBody() => body ? body : null;
         public GameObject GetBodyObject() => body ? body.gameObject : null;
 
         /// Instantiates bodyPrefab, links the body to this master and puts it on the master's team.

@@ -14,9 +14,9 @@ namespace RoR2
     }
 
     [Flags]
-    public enum DamageSource : byte { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, Hazard = 64 }
+    public enum DamageSource : byte { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
 
-    public enum DamageColorIndex : byte { Default, Bleed, Heal, Item }
+    public enum DamageColorIndex : byte { Default, Item = 3 }
 
     [Serializable]
     public partial struct DamageTypeCombo
@@ -24,11 +24,8 @@ namespace RoR2
         public DamageType damageType;
         public DamageSource damageSource;
         public DamageTypeCombo(DamageType type, DamageSource source) { damageType = type; damageSource = source; }
-        public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, DamageSource.NoneSpecified);
         public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, DamageSource.Primary);
         public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, DamageSource.Secondary);
-        public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageSource.Utility);
-        public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageSource.Special);
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageSource.NoneSpecified);
     }
 
@@ -84,9 +81,8 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => 1 << intVal;
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 }, world = new LayerIndex { intVal = 11 },
-            debris = new LayerIndex { intVal = 13 }, projectile = new LayerIndex { intVal = 14 },
-            entityPrecise = new LayerIndex { intVal = 22 }, fakeActor = new LayerIndex { intVal = 23 };
+        public static readonly LayerIndex world = new LayerIndex { intVal = 11 }, projectile = new LayerIndex { intVal = 14 },
+            entityPrecise = new LayerIndex { intVal = 22 };
         public static partial class CommonMasks { public static readonly LayerMask bullet = world.mask | entityPrecise.mask; }
     }
 
@@ -150,7 +146,7 @@ namespace RoR2
     public partial class BlastAttack
     {
         public enum FalloffModel { None, Linear, SweetSpot }
-        public enum LoSType { None, NearestHit }
+        public enum LoSType { NearestHit = 1 }
         public partial struct Result { public int hitCount; }
 
         public GameObject attacker, inflictor;
@@ -234,7 +230,7 @@ namespace RoR2
 
     public partial class BullseyeSearch
     {
-        public enum SortMode { None, Distance, Angle, DistanceAndAngle }
+        public enum SortMode { Distance = 1, Angle, DistanceAndAngle }
 
         public TeamMask teamMaskFilter = TeamMask.all;
         public Vector3 searchOrigin, searchDirection;
@@ -282,7 +278,7 @@ namespace RoR2
     /// damageCoefficient × damageMultiplier every interval until its duration runs out.
     public partial class DotController : MonoBehaviour
     {
-        public enum DotIndex { None = -1, Burn }
+        public enum DotIndex { Burn }
         public partial class DotDef { public float interval, damageCoefficient; public DamageColorIndex damageColorIndex; }
 
         private static readonly DotDef[] defs =

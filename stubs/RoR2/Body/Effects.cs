@@ -14,7 +14,6 @@ namespace RoR2
         public float scale = 1f, genericFloat;
         public bool genericBool;
         public uint genericUInt;
-        public GameObject rootObject;
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
 
@@ -28,8 +27,8 @@ namespace RoR2
 
     public partial class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
+        public enum VFXPriority { Always = 2 }
+        public enum VFXIntensity { High = 2 }
         public VFXPriority vfxPriority;
         public VFXIntensity vfxIntensity;
         public bool DoNotPool;
@@ -83,7 +82,6 @@ namespace RoR2
     /// Holds the camera state; an override provider, while set, supplies it each LateUpdate.
     public partial class CameraRigController : MonoBehaviour
     {
-        public GameObject target;
         private ICameraStateProvider overrideCam;
         public CameraState currentCameraState { get; private set; }
 

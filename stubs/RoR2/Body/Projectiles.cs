@@ -7,7 +7,7 @@ namespace RoR2.Projectile
 {
     public partial struct FireProjectileInfo
     {
-        public GameObject projectilePrefab, owner, target;
+        public GameObject projectilePrefab, owner;
         public Vector3 position;
         public Quaternion rotation;
         public float damage, force;
@@ -183,8 +183,8 @@ namespace RoR2.Projectile
     {
         public GameObject impactEffect;
         public NetworkSoundEventDef enemyHitSound;
-        public string enemyHitSoundString, hitSoundString;
-        public bool destroyOnWorld, destroyWhenNotAlive = true;
+        public string enemyHitSoundString;
+        public bool destroyOnWorld;
         private bool done;
 
         public void OnProjectileImpact(ProjectileImpactInfo impactInfo)

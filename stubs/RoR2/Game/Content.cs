@@ -24,7 +24,6 @@ namespace RoR2.ContentManagement
     public partial class NamedAssetCollection<T> : IEnumerable<T>
     {
         private readonly List<T> assets = new List<T>();
-        public int Length => assets.Count;
         public void Add(T[] newAssets) => assets.AddRange(newAssets);
         public void CopyFrom(NamedAssetCollection<T> other) { assets.Clear(); assets.AddRange(other.assets); }
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
@@ -66,7 +65,6 @@ namespace RoR2.ContentManagement
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
 
         private static readonly List<ContentPack> packs = new List<ContentPack>();
-        public static IReadOnlyList<ContentPack> allLoadedContentPacks => packs;
 
         /// Host side: asks for providers, runs their three phases to the end and fills the catalogs from the game's own pack plus theirs.
         public static void LoadContentPacks()
@@ -125,7 +123,6 @@ namespace RoR2
 
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(prefabs, p => p.name == bodyName);
         public static GameObject GetBodyPrefab(BodyIndex index) => (int)index >= 0 && (int)index < prefabs.Length ? prefabs[(int)index] : null;
-        public static string GetBodyName(BodyIndex index) => GetBodyPrefab(index)?.name;
     }
 
     public static partial class SurvivorCatalog
@@ -172,7 +169,6 @@ namespace RoR2
         private static SkillDef[] skills = Array.Empty<SkillDef>();
         private static SkillFamily[] families = Array.Empty<SkillFamily>();
         public static IEnumerable<SkillDef> allSkillDefs => skills;
-        public static IEnumerable<SkillFamily> allSkillFamilies => families;
 
         internal static void Set(IEnumerable<SkillDef> skillDefs, IEnumerable<SkillFamily> skillFamilies)
         {

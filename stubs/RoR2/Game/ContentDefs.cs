@@ -26,7 +26,6 @@ namespace RoR2
     {
         public string cachedName, nameToken;
         public Sprite achievementIcon;
-        public bool hidden;
     }
 
     public partial class EffectDef
@@ -36,7 +35,6 @@ namespace RoR2
         public EffectComponent prefabEffectComponent;
         public EffectIndex index { get; set; } = EffectIndex.Invalid;
 
-        public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
 
         public GameObject prefab
@@ -57,7 +55,6 @@ namespace RoR2
         public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken, cachedName;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
         public UnlockableDef unlockableDef;
     }
 
@@ -94,7 +91,6 @@ namespace RoR2
         public Sprite icon;
         public GameObject rootObject;
         public SkinDef[] baseSkins = Array.Empty<SkinDef>();
-        public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>();
         public UnlockableDef unlockableDef;
         public SkinDefParams skinDefParams;
     }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard }
+    public enum DifficultyIndex { Easy, Normal, Hard }
 
     public partial class DifficultyDef
     {
@@ -58,7 +58,6 @@ namespace RoR2
         {
             public static readonly GameEndingDef MainEnding = Make<GameEndingDef>("MainEnding", g => { g.isWin = true; g.cachedName = "MainEnding"; });
             public static readonly GameEndingDef ObliterationEnding = Make<GameEndingDef>("ObliterationEnding", g => g.cachedName = "ObliterationEnding");
-            public static readonly GameEndingDef StandardLoss = Make<GameEndingDef>("StandardLoss", g => g.cachedName = "StandardLoss");
         }
     }
 

@@ -18,8 +18,7 @@ namespace RoR2.Skills
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
         public bool beginSkillCooldownOnSkillEnd, canceledFromSprinting, cancelSprintingOnActivation = true,
-            fullRestockOnAssign = true, isCombatSkill = true, mustKeyPress, resetCooldownTimerOnUse,
-            dontAllowPastMaxStocks, forceSprintDuringState;
+            fullRestockOnAssign = true, isCombatSkill = true, mustKeyPress, resetCooldownTimerOnUse, forceSprintDuringState;
 
         public virtual EntityState InstantiateNextState(GenericSkill skillSlot)
         {
@@ -73,8 +72,6 @@ namespace RoR2.Skills
         public partial struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
-            public ViewablesCatalog.Node viewableNode;
         }
 
         public Variant[] variants = Array.Empty<Variant>();
@@ -85,17 +82,6 @@ namespace RoR2.Skills
 
 namespace RoR2
 {
-    public partial class ViewablesCatalog
-    {
-        public partial class Node
-        {
-            public readonly string name;
-            public readonly bool isFolder;
-            public readonly Node parent;
-            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; }
-        }
-    }
-
     public partial class SkillLocator : MonoBehaviour
     {
         [Serializable]
@@ -113,7 +99,7 @@ namespace RoR2
     /// One skill slot: the base skill from the family (or loadout), overrides on top, stock and cooldown.
     public partial class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Contextual, Replacement, Network }
+        public enum SkillOverridePriority { Replacement = 4 }
 
         private struct Override
         {
@@ -131,7 +117,6 @@ namespace RoR2
         public int maxStock { get; private set; }
         public float rechargeStopwatch { get; private set; }
         public float finalRechargeInterval => skillDef ? Mathf.Max(0f, skillDef.baseRechargeInterval) : 0f;
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
         public EntityStateMachine stateMachine => skillDef ? EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName) : null;
         internal int step;
         internal float idleTime;

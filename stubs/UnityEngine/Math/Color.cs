@@ -10,8 +10,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1, 1, 1, 1);
-        public static Color black => new Color(0, 0, 0, 1);
-        public static Color clear => new Color(0, 0, 0, 0);
 
         public static Color Lerp(Color x, Color y, float t)
         {
@@ -19,12 +17,8 @@ namespace UnityEngine
             return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         }
 
-        public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
-        public static Color operator *(float d, Color x) => x * d;
-        public static Color operator /(Color x, float d) => new Color(x.r / d, x.g / d, x.b / d, x.a / d);
     }
 
     public partial struct Color32
@@ -34,6 +28,5 @@ namespace UnityEngine
 
         private static byte ToByte(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
         public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 }

@@ -33,26 +33,6 @@ namespace UnityEngine
         /// Rotates about Z, then X, then Y (world axes), angles in degrees.
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                // Columns of the rotation matrix R = Ry * Rx * Rz.
-                Vector3 c0 = this * Vector3.right, c1 = this * Vector3.up, c2 = this * Vector3.forward;
-                float sx = Mathf.Clamp(-c2.y, -1, 1), ex, ey, ez;
-                ex = (float)Math.Asin(sx);
-                if (Math.Abs(sx) < 0.99999f)
-                {
-                    ey = (float)Math.Atan2(c2.x, c2.z);
-                    ez = (float)Math.Atan2(c0.y, c1.y);
-                }
-                else { ey = (float)Math.Atan2(-c0.z, c0.x); ez = 0; }
-                return new Vector3(Wrap(ex), Wrap(ey), Wrap(ez));
-            }
-        }
-        private static float Wrap(float radians) => Mathf.Repeat(radians * Mathf.Rad2Deg, 360f);
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -132,19 +112,8 @@ namespace UnityEngine
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
         }
 
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            if (Dot(a, b) < 0) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return LerpRaw(a, b, Mathf.Clamp01(t));
-        }
         private static Quaternion LerpRaw(Quaternion a, Quaternion b, float t) =>
             new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
-
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float angle = Angle(from, to);
-            return angle == 0 ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
-        }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,

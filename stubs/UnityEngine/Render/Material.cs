@@ -76,7 +76,6 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => shader.Declares(name);
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-        public float GetFloat(string name) => Get(name, 0f);
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
         public Color GetColor(string name) => Get(name, default(Color));
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
@@ -84,8 +83,6 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) => values[Shader.PropertyToID(name + "_ST")] = value;
         public Vector2 GetTextureScale(string name) => Get(name + "_ST", new Vector2(1f, 1f));
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         private T Get<T>(string name, T fallback) => values.TryGetValue(Shader.PropertyToID(name), out object value) && value is T t ? t : fallback;
     }
@@ -102,6 +99,5 @@ namespace UnityEngine
         }
 
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out object value) ? (Color)value : default;
     }
 }

@@ -3,14 +3,14 @@ using System;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemScalingMode { Local = 1 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Circle = 10 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoGradients, TwoColors }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, Mesh = 4 }
+    public enum ParticleSystemSortMode { Distance = 1 }
+    public enum ParticleSystemCurveMode { Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Gradient = 1, TwoColors = 3 }
 
     public sealed partial class ParticleSystemRenderer : Renderer
     {
@@ -170,7 +170,6 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax, curveMultiplier;
             public AnimationCurve curve;
-            public float constant { get => constantMax; set => constantMax = value; }
 
             public MinMaxCurve(float constant) : this() => constantMax = constant;
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
@@ -184,7 +183,6 @@ namespace UnityEngine
             public ParticleSystemGradientMode mode;
             public Color colorMin, colorMax;
             public Gradient gradient;
-            public Color color { get => colorMax; set => colorMax = value; }
 
             public MinMaxGradient(Color color) : this() => colorMax = color;
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }

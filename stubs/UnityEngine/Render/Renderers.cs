@@ -4,24 +4,23 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
     public enum LightProbeUsage { Off, BlendProbes }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
+    public enum RenderQueue { Geometry = 2000 }
 }
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
+    public enum CameraType { Game = 1 }
 
     /// Holds what would be drawn; nothing is drawn. Backing fields are serialized so Instantiate copies them.
     public partial class Renderer : Component
     {
         [SerializeField] private Material[] materials_ = new Material[0];
         private MaterialPropertyBlock block;
-        private Material instance;
         [field: SerializeField] public bool enabled { get; set; } = true;
         [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         [field: SerializeField] public bool receiveShadows { get; set; } = true;
@@ -33,20 +32,8 @@ namespace UnityEngine
             get => materials_.Length > 0 ? materials_[0] : null;
             set { if (materials_.Length == 0) materials_ = new Material[1]; materials_[0] = value; }
         }
-        /// Like Unity: the first read makes a copy owned by this renderer and uses it from then on.
-        public Material material
-        {
-            get
-            {
-                Material shared = sharedMaterial;
-                if (shared == null || shared == instance) return shared;
-                return sharedMaterial = instance = new Material(shared) { name = shared.name + " (Instance)" };
-            }
-            set => sharedMaterial = instance = value;
-        }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties == null ? null : new MaterialPropertyBlock(properties);
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(block);
     }
 
     public partial class MeshRenderer : Renderer { }
@@ -58,7 +45,6 @@ namespace UnityEngine
         [SerializeField] private Transform[] bones_ = new Transform[0];
         public Transform[] bones { get => (Transform[])bones_.Clone(); set => bones_ = value == null ? new Transform[0] : (Transform[])value.Clone(); }
         [field: SerializeField] public Bounds localBounds { get; set; }
-        [field: SerializeField] public bool updateWhenOffscreen { get; set; }
     }
 
     public sealed partial class MeshFilter : Component
@@ -79,7 +65,6 @@ namespace UnityEngine
 
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
         /// Unity copies at most positionCount points and never grows the line here.
         public void SetPositions(Vector3[] points) => Array.Copy(points, positions, Math.Min(points.Length, positions.Length));
     }

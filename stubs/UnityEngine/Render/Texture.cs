@@ -3,9 +3,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear = 1, Trilinear }
 
     public partial class Texture : Object
     {
@@ -23,7 +23,6 @@ namespace UnityEngine
     {
         private Color32[] pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
         {
             Reinitialize(width, height);
@@ -51,12 +50,6 @@ namespace UnityEngine
             Color32[] copy = new Color32[Check(colors?.Length ?? 0)];
             Array.Copy(colors, copy, copy.Length);
             pixels = copy;
-        }
-
-        public Color32[] GetPixels32()
-        {
-            Check(width * height);
-            return pixels != null ? (Color32[])pixels.Clone() : new Color32[width * height];
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)

@@ -25,8 +25,8 @@ namespace ObbeZo.Survivors.DALVEVIK
         public override string bodyName => "DALVEVIKBody";
         public override string assetBundleName => "dalvevikbundle";
 
-        /// <summary>True once the body is built on the stock template, whose rig and sounds Roll then uses.</summary>
-        internal static bool UsesStockRig { get; private set; }
+        /// <summary>The body is always built on the stock template, whose rig and sounds Roll then uses.</summary>
+        internal static bool UsesStockRig => instance != null && instance.bodyPrefab;
 
         // Typed SkillDef even where the def is stepped: DALVEVIKTransformation stores them in a SkillDef[].
         public static SkillDef longswordPrimary, hammerPrimary;
@@ -60,7 +60,6 @@ namespace ObbeZo.Survivors.DALVEVIK
                 Log.Error("DALVEVIK's template body could not load, so the survivor is not added.");
                 return false;
             }
-            UsesStockRig = true;
             CharacterBody body = bodyPrefab.GetComponent<CharacterBody>();
             body.baseNameToken = Prefix + "NAME";
             body.subtitleNameToken = Prefix + "SUBTITLE";

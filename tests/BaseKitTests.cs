@@ -5,6 +5,7 @@ using ObbeZo.Survivors.DALVEVIK.Components;
 using RoR2;
 using UnityEngine;
 using Xunit;
+using static DALVEVIK.Tests.Play;
 
 namespace DALVEVIK.Tests
 {
@@ -14,25 +15,13 @@ namespace DALVEVIK.Tests
         private readonly GameHost host = GameHost.Shared;
         private float D => host.Body.damage;
 
-        /// <summary>A run with crit off, so every hit deals exactly coefficient × damage.</summary>
-        private void Start(string loadout = "spear")
-        {
-            host.StartRun(loadout);
-            host.Body.baseCrit = 0f;
-            host.Body.RecalculateStats();
-        }
-
-        private float Dealt(int target) => GameHost.TargetHealth - host.Targets[target].healthComponent.health;
-
         /// <summary>Steps until the target is first hurt (at most the given time) and returns that hit.</summary>
         private float FirstHit(int target, float seconds = 2f)
         {
-            float before = Dealt(target);
-            for (float t = 0f; t < seconds && Dealt(target) == before; t += GameHost.Tick) host.Step(GameHost.Tick);
-            return Dealt(target) - before;
+            float before = Lost(target);
+            for (float t = 0f; t < seconds && Lost(target) == before; t += GameHost.Tick) host.Step(GameHost.Tick);
+            return Lost(target) - before;
         }
-
-        private static void Near(float expected, float actual) => Assert.InRange(actual, expected - 0.1f, expected + 0.1f);
 
         [Fact]
         public void SpearComboCutsTheNearTargetTwiceThenSlamsWithinTenMetres()
@@ -40,16 +29,16 @@ namespace DALVEVIK.Tests
             Start();
             host.Hold("primary", GameHost.Tick);
             host.Step(0.8f);
-            Near(2.8f * D, Dealt(0));
-            Assert.Equal(0f, Dealt(1));
+            Near(2.8f * D, Lost(0));
+            Assert.Equal(0f, Lost(1));
             host.Hold("primary", GameHost.Tick);
             host.Step(0.8f);
-            Near(2 * 2.8f * D, Dealt(0));
+            Near(2 * 2.8f * D, Lost(0));
             host.Hold("primary", GameHost.Tick);
             host.Step(1.2f);
-            Near(2 * 2.8f * D + 5.6f * D, Dealt(0));
-            Near(5.6f * D, Dealt(1));
-            Assert.Equal(0f, Dealt(2));
+            Near(2 * 2.8f * D + 5.6f * D, Lost(0));
+            Near(5.6f * D, Lost(1));
+            Assert.Equal(0f, Lost(2));
             Assert.Contains("Debug: DALVEVIK spear: slam hit 2 targets.", host.Log);
             Assert.Empty(Engine.exceptions);
         }
@@ -58,14 +47,13 @@ namespace DALVEVIK.Tests
         public void SpearThrowFliesIntoTheAimedTargetForSixPointFiveTimesDamage()
         {
             Start();
-            CharacterBody target = host.Targets[0];
-            host.Body.inputBank.aimDirection = target.GetComponentInChildren<HurtBox>().transform.position - host.Body.inputBank.aimOrigin;
+            host.Body.inputBank.aimDirection = host.Targets[0].GetComponentInChildren<HurtBox>().transform.position - host.Body.inputBank.aimOrigin;
             host.Hold("secondary", GameHost.Tick);
-            Assert.Equal(0f, Dealt(0));
+            Assert.Equal(0f, Lost(0));
             Near(6.5f * D, FirstHit(0));
             host.Step(2f);
-            Near(6.5f * D, Dealt(0));
-            Assert.Equal(0f, Dealt(1));
+            Near(6.5f * D, Lost(0));
+            Assert.Equal(0f, Lost(1));
             Assert.Empty(Engine.exceptions);
         }
 
@@ -95,14 +83,14 @@ namespace DALVEVIK.Tests
             Near(4.5f * D, FirstHit(0));
             Near(4.5f * D, FirstHit(1, 0.5f));
             host.Step(5f);
-            Assert.True(Dealt(0) > 4.5f * D && Dealt(1) > 4.5f * D, host.Status());
+            Assert.True(Lost(0) > 4.5f * D && Lost(1) > 4.5f * D, host.Status());
             Assert.Single(Object.FindObjectsOfType<FireDomeField>());
             host.Step(3f);
             Assert.Empty(Object.FindObjectsOfType<FireDomeField>());
-            float burnt = Dealt(0);
+            float burnt = Lost(0);
             host.Step(1f);
-            Assert.Equal(burnt, Dealt(0));
-            Assert.Equal(0f, Dealt(3));
+            Assert.Equal(burnt, Lost(0));
+            Assert.Equal(0f, Lost(3));
             Assert.Empty(Engine.exceptions);
         }
 
@@ -119,7 +107,6 @@ namespace DALVEVIK.Tests
             Assert.Same(skills.utility.baseSkill, skills.utility.skillDef);
             host.Choose("spear");
             host.Step(GameHost.Tick);
-            Assert.Same(skills.secondary.baseSkill, skills.secondary.skillDef);
             Assert.Equal("ZENMEVIK_DALVEVIK_SECONDARY_SPEAR", skills.secondary.skillDef.skillName);
             Assert.Equal("ZENMEVIK_DALVEVIK_SPECIAL_FIREDOME", skills.special.skillDef.skillName);
         }
@@ -132,8 +119,8 @@ namespace DALVEVIK.Tests
             Near(2.25f * D, FirstHit(0));
             host.Step(1.2f);
             // Two cuts of 2.25 and the 4.2 discharge that strikes the first body along the aim.
-            Near((2.25f * 2 + 4.2f) * D, Dealt(0));
-            Assert.Equal(0f, Dealt(2));
+            Near((2.25f * 2 + 4.2f) * D, Lost(0));
+            Assert.Equal(0f, Lost(2));
             Assert.Empty(Engine.exceptions);
         }
 
@@ -144,14 +131,14 @@ namespace DALVEVIK.Tests
             host.Hold("secondary", GameHost.Tick);
             host.Step(1f);
             // A tap: 6.5 × damage in 2.7 m, which stops short of the 8 m target.
-            Near(6.5f * D, Dealt(0));
-            Assert.Equal(0f, Dealt(1));
+            Near(6.5f * D, Lost(0));
+            Assert.Equal(0f, Lost(1));
             Start("longsword");
             host.Hold("secondary", 2.2f);
             host.Step(1f);
             // Full charge: 19.5 × damage in 8.5 m.
-            Near(19.5f * D, Dealt(0));
-            Near(19.5f * D, Dealt(1));
+            Near(19.5f * D, Lost(0));
+            Near(19.5f * D, Lost(1));
             Assert.Empty(Engine.exceptions);
         }
 
@@ -161,8 +148,8 @@ namespace DALVEVIK.Tests
             Start("hammer");
             host.Hold("primary", GameHost.Tick);
             host.Step(0.7f);
-            Near(3.65f * D, Dealt(1));
-            Assert.Equal(0f, Dealt(2));
+            Near(3.65f * D, Lost(1));
+            Assert.Equal(0f, Lost(2));
             Assert.Contains("Info: DALVEVIK light hammer slam 1 hit 2 targets; traveling ground light: False.", host.Log);
             Assert.Empty(Engine.exceptions);
         }

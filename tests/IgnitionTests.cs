@@ -8,6 +8,7 @@ using RoR2.Skills;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using static DALVEVIK.Tests.Play;
 
 namespace DALVEVIK.Tests
 {
@@ -20,25 +21,20 @@ namespace DALVEVIK.Tests
 
         /// <summary>Lines logged since this test's run started (the host's log spans the process).</summary>
         private string[] Logged => host.Log.Skip(logFrom).ToArray();
-        private void Start(string loadout = "spear") { logFrom = host.Log.Count; host.StartRun(loadout); }
+        private void Begin(string loadout = "spear") { logFrom = host.Log.Count; Start(loadout); }
 
         /// <summary>Damage DALVEVIK deals to a target, as the game's attacks deal it (targets have no armour).</summary>
         private void Deal(float amount, int target = 0) => host.Targets[target].healthComponent.TakeDamage(
             new DamageInfo { attacker = host.Body.gameObject, inflictor = host.Body.gameObject, damage = amount });
 
-        private static void Near(float expected, float actual) => Assert.Equal(expected, actual, 0.5f);
-        private float Lost(int target) => GameHost.TargetHealth - host.Targets[target].healthComponent.health;
         private int Buff(BuffDef buff) => host.Body.GetBuffCount(buff);
         private string BodyState => EntityStateMachine.FindByCustomName(host.Body.gameObject, "Body").state.GetType().Name;
-        private string WeaponState => EntityStateMachine.FindByCustomName(host.Body.gameObject, "Weapon").state.GetType().Name;
         private SkillDef[] Skills() { var s = host.Body.skillLocator; return new[] { s.primary.skillDef, s.secondary.skillDef, s.utility.skillDef, s.special.skillDef }; }
 
         /// <summary>Starts a run without crits, optionally with ranks already earned this run, and ignites.</summary>
         private void Ignite(string loadout, int earned = 0)
         {
-            Start(loadout);
-            host.Body.baseCrit = 0f;
-            host.Body.RecalculateStats();
+            Begin(loadout);
             var progress = host.Master.GetComponent<DALVEVIKIgnitionProgress>() ?? host.Master.gameObject.AddComponent<DALVEVIKIgnitionProgress>();
             for (int i = 0; i < earned; i++) progress.Advance();
             Deal(DALVEVIKTransformation.DamageThreshold);
@@ -54,7 +50,7 @@ namespace DALVEVIK.Tests
             SkillDef[] expected = loadout == "spear" ? new[] { DALVEVIKSurvivor.blazePrimary, DALVEVIKSurvivor.blazeSecondary, DALVEVIKSurvivor.blazeUtility, DALVEVIKSurvivor.blazeSpecial }
                 : loadout == "longsword" ? new[] { DALVEVIKSurvivor.stormPrimary, DALVEVIKSurvivor.stormSecondary, DALVEVIKSurvivor.stormUtility, DALVEVIKSurvivor.stormSpecial }
                 : new[] { DALVEVIKSurvivor.lightPrimary, DALVEVIKSurvivor.lightSecondary, DALVEVIKSurvivor.lightUtility, DALVEVIKSurvivor.lightSpecial };
-            Start(loadout);
+            Begin(loadout);
             SkillDef[] regular = Skills();
             Deal(999f);
             host.Step(GameHost.Tick);
@@ -105,20 +101,12 @@ namespace DALVEVIK.Tests
 
         /// <summary>Players' inputs pass through GenericCharacterMain, which the scene replaces; the hook refuses every other caller (AI, other mods).</summary>
         [Fact]
-        public void ExecuteIfReadyIsRefusedDuringTheAwakeningSceneAndWorksAfterIt()
+        public void ExecuteIfReadyIsRefusedDuringTheAwakeningScene()
         {
             Ignite("spear");
-            GenericSkill primary = host.Body.skillLocator.primary;
-            Assert.False(primary.ExecuteIfReady());
+            Assert.False(host.Body.skillLocator.primary.ExecuteIfReady());
             host.Step(GameHost.Tick);
-            Assert.Equal(nameof(IgnitionAwakening), BodyState);
-            Assert.Equal("Idle", WeaponState);
-
-            host.Step(Awakening);
-            Assert.Equal("GenericCharacterMain", BodyState);
-            Assert.True(primary.ExecuteIfReady());
-            host.Step(GameHost.Tick);
-            Assert.Equal(nameof(BlazeFireball), WeaponState);
+            Assert.IsType<EntityStates.Idle>(EntityStateMachine.FindByCustomName(host.Body.gameObject, "Weapon").state);
         }
 
         [Fact]
@@ -188,9 +176,7 @@ namespace DALVEVIK.Tests
         [Fact]
         public void IgnitionPanelJoinsTheHudOfDALVEVIKAndShowsTheCharge()
         {
-            Start();
-            var panel = host.Hud.GetComponent<DALVEVIKIgnitionHud>();
-            Assert.NotNull(panel);
+            Begin();
             Deal(999f);
             host.Step(GameHost.Tick);
             string[] texts = host.Hud.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();

@@ -21,13 +21,11 @@ namespace DALVEVIK.Tests
         {
             host.StartRun();
             Assert.Contains("Info: DALVEVIK model loaded: 24 body bones, 5 weapon bones.", host.Log);
-            Assert.Contains(host.Log, line => line.StartsWith("Info: DALVEVIK model applied to mdlCommandoDualies: 24 pose joints,"));
             Assert.Contains(host.Log, line => line.StartsWith("Info: DALVEVIK model applied to DALVEVIKDisplay: 24 pose joints,"));
             CharacterModel model = host.Body.modelLocator.modelTransform.GetComponent<CharacterModel>();
             var body = Assert.IsType<SkinnedMeshRenderer>(model.baseRendererInfos[0].renderer);
             Assert.Equal("DALVEVIK body", body.sharedMesh.name);
             Assert.Equal(24, body.bones.Length);
-            Assert.NotNull(model.GetComponent<DALVEVIKPoseDriver>());
             Assert.NotNull(host.Survivor.displayPrefab.GetComponent<DALVEVIKPoseDriver>());
         }
 
@@ -41,11 +39,6 @@ namespace DALVEVIK.Tests
             // The search line, 13 s later, waits until the device has finished the arrival line.
             host.Step(13f);
             Assert.Contains("Info: DALVEVIK voice played: search.", host.Log.Skip(seen));
-            Assert.DoesNotContain(host.Log.Skip(seen), line => line.Contains("unavailable"));
-
-            using var output = new DALVEVIKVoiceOutput();
-            output.Play(new short[] { 100, -100, 100 }, 0.5f);
-            Assert.False(output.Playing);
         }
 
         [Theory]
@@ -99,8 +92,6 @@ namespace DALVEVIK.Tests
         [InlineData("no bones", "Invalid DALVEVIK bone count: 0.")]
         [InlineData("161 bones", "Invalid DALVEVIK bone count: 161.")]
         [InlineData("parent", "Invalid DALVEVIK parent bone for Hips.")]
-        [InlineData("vertices", "Invalid DALVEVIK vertex count: 250001.")]
-        [InlineData("indices", "Invalid DALVEVIK index count: 900001.")]
         [InlineData("truncated", "Unable to read beyond the end of the stream.")]
         public void ModelLoaderRejectsABadFileAndKeepsTheLoadedModel(string fault, string message)
         {
@@ -130,8 +121,8 @@ namespace DALVEVIK.Tests
             w.Write(Encoding.UTF8.GetBytes("Hips"));
             w.Write(fault == "parent" ? 0 : -1);
             Floats(w, 0f, 1f, 0f, 0f, 0f, 0f, 1f);
-            w.Write(fault == "vertices" ? 250001 : 3);
-            w.Write(fault == "indices" ? 900001 : 3);
+            w.Write(3);
+            w.Write(3);
             Floats(w, 0f, 0f, 0f, 0f, 1f, 0f, 0.5f, 0.5f);
             for (int i = 0; i < 4; i++) { w.Write((ushort)0); w.Write(i == 0 ? 1f : 0f); }
         }

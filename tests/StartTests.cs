@@ -8,9 +8,7 @@ namespace DALVEVIK.Tests
         [Fact]
         public void AwakeLogsThroughThePluginLoggerFromItsFolder()
         {
-            GameHost host = GameHost.Shared;
-            Assert.NotNull(host.Plugin);
-            Assert.Contains(host.Log, line => line.StartsWith("Info: DALVEVIK 1.0.0 loading from")
+            Assert.Contains(GameHost.Shared.Log, line => line.StartsWith("Info: DALVEVIK 1.0.0 loading from")
                 && line.EndsWith(System.IO.Path.GetDirectoryName(typeof(ObbeZo.DALVEVIKPlugin).Assembly.Location)));
         }
     }

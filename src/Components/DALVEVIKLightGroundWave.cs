@@ -61,9 +61,8 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
             {
                 // The feet are tested against the segment swept this tick, so no enemy slips
                 // between two ticks and flyers above the ground are passed under.
-                if (!DALVEVIKRadiance.IsEnemy(owner, target) || struck.Contains(target.healthComponent)
-                    || DALVEVIKRadiance.Distance(target.footPosition, previous, front) > width) continue;
-                struck.Add(target.healthComponent);
+                if (!DALVEVIKRadiance.IsEnemy(owner, target) || DALVEVIKRadiance.Distance(target.footPosition, previous, front) > width
+                    || !struck.Add(target.healthComponent)) continue;
                 DALVEVIKRadiance.Deal(owner, gameObject, target.healthComponent, coefficient, crit, source,
                     direction * 500f + Vector3.up * 300f);
             }

@@ -153,8 +153,8 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
                 HurtBox box = hit.collider.GetComponent<HurtBox>();
                 if (box && box.healthComponent && IsEnemy(caster, box.healthComponent.body)) struck.Add(box.healthComponent);
             }
-            // Iterates over a copy because damage can kill bodies and change the live list.
-            foreach (CharacterBody body in new List<CharacterBody>(CharacterBody.readOnlyInstancesList))
+            // Damage comes after the scan, so the live list cannot change under it.
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
                 if (IsEnemy(caster, body) && Distance(body.corePosition, aim.origin, end) <= radius) struck.Add(body.healthComponent);
             foreach (HealthComponent target in struck)
                 Deal(caster, caster.gameObject, target, coefficient, crit, source, aim.direction * 300f);
@@ -232,7 +232,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
         {
             float t = age / life;
             // Brightness rises over the first 0.04 s and fades to zero at the end of life. The dome
-            // also dims slowly, like the lightning dome.
+            // instead dims slowly and fades over its last 0.4 s, like the lightning dome.
             float fade = Mathf.Clamp01(age * 25f) * Mathf.Pow(1f - t, 1.4f);
             if (shape == Shape.Dome) fade = Mathf.Clamp01((life - age) * 2.5f) * Mathf.Lerp(0.8f, 0.3f, Mathf.Clamp01(age * 0.5f));
             float spread = Mathf.Lerp(0.25f, 1f, 1f - Mathf.Exp(-age * 10f));

@@ -16,28 +16,20 @@ namespace ObbeZo.Modules.BaseStates
     {
         public int swingIndex;
 
-        protected string hitboxGroupName = "SwordGroup";
-        protected DamageTypeCombo damageType = DamageTypeCombo.GenericPrimary;
-        protected float damageCoefficient = 3.5f;
-        protected float procCoefficient = 1f;
-        protected float pushForce = 300f;
-        protected Vector3 bonusForce = Vector3.zero;
-        protected float baseDuration = 1f;
-        protected float attackStartPercentTime = 0.2f;
-        protected float attackEndPercentTime = 0.4f;
-        protected float earlyExitPercentTime = 0.4f;
-        protected float hitStopDuration = 0.012f;
-        protected float attackRecoil = 0.75f;
-        protected float hitHopVelocity = 4f;
-        protected string swingSoundString = string.Empty;
+        protected string hitboxGroupName, swingSoundString;
+        protected DamageTypeCombo damageType;
+        protected float damageCoefficient, baseDuration, attackStartPercentTime, attackEndPercentTime, earlyExitPercentTime,
+            hitStopDuration, attackRecoil;
+        // Subclasses read these without always setting them, so they keep defaults.
+        protected float procCoefficient = 1f, hitHopVelocity = 4f;
         protected string playbackRateParam = "Slash.playbackRate";
         protected GameObject hitEffectPrefab;
-        protected NetworkSoundEventIndex impactSound = (NetworkSoundEventIndex)(-1);
+        protected NetworkSoundEventIndex impactSound;
 
         protected OverlapAttack attack;
         protected float duration;
         /// <summary>Swing time; it stands still during hit stop, so the window and the exit wait too.</summary>
-        protected float stopwatch;
+        private float stopwatch;
 
         private bool swung, hopped, inHitPause;
         private float hitPauseTimer;
@@ -60,8 +52,7 @@ namespace ObbeZo.Modules.BaseStates
                 damage = damageCoefficient * damageStat,
                 procCoefficient = procCoefficient,
                 hitEffectPrefab = hitEffectPrefab,
-                forceVector = bonusForce,
-                pushAwayForce = pushForce,
+                pushAwayForce = 300f,
                 // Null when the model has no such group; TryFireAttack then hits nothing.
                 hitBoxGroup = model ? Array.Find(model.GetComponents<HitBoxGroup>(), group => group.groupName == hitboxGroupName) : null,
                 isCrit = RollCrit(),
@@ -70,11 +61,7 @@ namespace ObbeZo.Modules.BaseStates
             };
         }
 
-        protected virtual void PlayAttackAnimation()
-        {
-            PlayCrossfade("Gesture, Override", "Slash" + (1 + swingIndex % 2), playbackRateParam, duration, 0.05f);
-        }
-
+        protected virtual void PlayAttackAnimation() { }
         protected virtual void PlaySwingEffect() { }
 
         /// <summary>True when something was hit this tick.</summary>

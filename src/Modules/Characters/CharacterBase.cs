@@ -43,14 +43,13 @@ namespace ObbeZo.Modules.Characters
             return template ? PrefabAPI.InstantiateClone(template, name, true) : null;
         }
 
-        protected static EntityStateMachine SetStateMachine(GameObject body, string customName, Type initialState, Type mainState)
+        protected static void SetStateMachine(GameObject body, string customName, Type initialState, Type mainState)
         {
-            EntityStateMachine machine = Array.Find(body.GetComponents<EntityStateMachine>(), candidate => candidate.customName == customName);
+            EntityStateMachine machine = EntityStateMachine.FindByCustomName(body, customName);
             if (!machine) machine = body.AddComponent<EntityStateMachine>();
             machine.customName = customName;
             machine.initialStateType = new SerializableEntityStateType(initialState);
             machine.mainStateType = new SerializableEntityStateType(mainState);
-            return machine;
         }
 
         /// <summary>Gives the slot (added if missing) a new family of these variants; the first is the default.</summary>
@@ -60,7 +59,6 @@ namespace ObbeZo.Modules.Characters
             SkillFamily family = ScriptableObject.CreateInstance<SkillFamily>();
             family.name = bodyName + slotName + "Family";
             family.variants = Array.ConvertAll(variants, skill => new SkillFamily.Variant { skillDef = skill });
-            family.defaultVariantIndex = 0;
             slot._skillFamily = family;
             slot.skillName = bodyName + slotName;
             Content.AddSkillFamily(family);

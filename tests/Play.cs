@@ -1,0 +1,20 @@
+using DALVEVIK.Host;
+using Xunit;
+
+namespace DALVEVIK.Tests
+{
+    internal static class Play
+    {
+        /// <summary>A run with crit off, so every hit deals exactly coefficient × damage.</summary>
+        internal static void Start(string loadout = "spear")
+        {
+            GameHost host = GameHost.Shared;
+            host.StartRun(loadout);
+            host.Body.baseCrit = 0f;
+            host.Body.RecalculateStats();
+        }
+
+        internal static float Lost(int target) => GameHost.TargetHealth - GameHost.Shared.Targets[target].healthComponent.health;
+        internal static void Near(float expected, float actual) => Assert.InRange(actual, expected - 0.1f, expected + 0.1f);
+    }
+}

@@ -85,8 +85,10 @@ namespace UnityEngine
         public RequireComponent(params Type[] types) { this.types = types; }
     }
 
+    /// No bundle format is read here, so a bundle never loads and nothing comes out of one.
     public partial class AssetBundle : Object
     {
+        public static AssetBundle LoadFromFile(string path) => null;
         public T LoadAsset<T>(string name) where T : Object => null;
     }
 

@@ -155,12 +155,17 @@ namespace DALVEVIK.Tests
         }
 
         [Fact]
-        public void CharacterSelectShowsDefaultSuitAndALockedMasterySkin()
+        public void CharacterSelectShowsDefaultSuitAndALockedMasterySkinAndTheSuitSwapsTheBody()
         {
             Assert.Contains("  skins: Default | Suit and Tie | Alternate (locked)", host.CharacterSelect());
             var skins = host.Survivor.bodyPrefab.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
             Assert.NotNull(DALVEVIKUnlockables.masterySkinUnlockableDef);
             Assert.Same(DALVEVIKUnlockables.masterySkinUnlockableDef, skins.Last().unlockableDef);
+
+            Start();
+            Assert.Equal("skin Suit and Tie: body mesh 'DALVEVIK formal skin and face', fitted suit shown", host.ChooseSkin("suit"));
+            Assert.Equal("skin Default: body mesh 'DALVEVIK body', fitted suit hidden", host.ChooseSkin("default"));
+            Assert.Equal("Alternate is locked", host.ChooseSkin("alternate"));
         }
     }
 }

@@ -71,6 +71,7 @@ namespace DALVEVIK.Tests
             Assert.Equal(0, Buff(DALVEVIKBuffs.ignition));
             Assert.Equal(regular, Skills());
             Assert.Contains("Info: DALVEVIK damage-triggered Ignition rank 1 at 1000 damage: 3x stats for 12 seconds.", Logged);
+            Assert.Contains("Debug: DALVEVIK awakening scene opened. Local camera: True.", Logged);
             Assert.Empty(Engine.exceptions);
         }
 
@@ -153,9 +154,9 @@ namespace DALVEVIK.Tests
             Assert.Empty(Engine.exceptions);
         }
 
-        /// <summary>The meter fills from 2500 damage dealt; V during Ignition calls the moon and three dragons (24 + 30 + 30 + 34 x damage).</summary>
+        /// <summary>The meter fills from 2500 damage dealt; the key (B in the tests' config file) during Ignition calls the moon and three dragons (24 + 30 + 30 + 34 x damage).</summary>
         [Fact]
-        public void TriuneDragonfallOnVSpendsTheFullMeterOnFourBlasts()
+        public void TriuneDragonfallOnTheConfiguredKeySpendsTheFullMeterOnFourBlasts()
         {
             Ignite("spear");
             Deal(DALVEVIKTwinDragonCharge.RequiredDamage - DALVEVIKTransformation.DamageThreshold, 3);
@@ -164,6 +165,9 @@ namespace DALVEVIK.Tests
             float before = Lost(2);
 
             host.PressKey(KeyCode.V);
+            host.Step(GameHost.Tick);
+            Assert.NotEqual(nameof(TwinDragonfall), BodyState);
+            host.PressKey(KeyCode.B);
             host.Step(GameHost.Tick); // the key is read in Update; the Body machine takes the state on its next tick
             Assert.Equal(nameof(TwinDragonfall), BodyState);
             Assert.False(host.Body.skillLocator.primary.ExecuteIfReady());

@@ -22,6 +22,9 @@ namespace DALVEVIK.Host
         /// <summary>Golem-sized: DALVEVIK's model is scaled to 146 %, and the spear cuts pass above a man-sized target.</summary>
         public const float TargetHeight = 3.6f;
 
+        /// <summary>Where the mod loader keeps plug-in config files; set it before Shared is first read.</summary>
+        public static string ConfigFolder = Path.Combine(Path.GetTempPath(), "DALVEVIK.Host", "config");
+
         private static GameHost shared;
         public readonly List<string> Log = new List<string>();
         public DALVEVIKPlugin Plugin { get; private set; }
@@ -46,7 +49,7 @@ namespace DALVEVIK.Host
         /// <summary>Creates the plug-in on a manager object the way the mod loader does, so its Awake runs.</summary>
         public void StartPlugin()
         {
-            BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "DALVEVIK.Host", "config");
+            BepInEx.Paths.ConfigPath = ConfigFolder;
             ManualLogSource.LogEvent += (level, source, text) => Log.Add($"{level}: {text}");
             Plugin = new GameObject("BepInEx_Manager").AddComponent<DALVEVIKPlugin>();
         }
@@ -90,7 +93,13 @@ namespace DALVEVIK.Host
             Master.bodyPrefab = Survivor.bodyPrefab;
             Body = Master.SpawnBody(Vector3.zero, Quaternion.identity);
             Body.isPlayerControlled = true;
+            // The loadout's skin goes on at spawn: the first, until a skin input picks another.
+            Body.modelLocator.modelTransform.GetComponent<ModelSkinController>().ApplySkin(0);
             User.cachedBody = Body;
+            // The local player's camera rig, 6 m behind and 2.5 m above the body, looking at it.
+            User.cameraRigController = new GameObject("CameraRig").AddComponent<CameraRigController>();
+            Vector3 view = Body.transform.forward * 6f - Vector3.up * 2.5f;
+            User.cameraRigController.transform.SetPositionAndRotation(Body.transform.position - view, Quaternion.LookRotation(view));
             Hud = new GameObject("HUD").AddComponent<HUD>();
             Hud.targetMaster = Master;
             foreach (float distance in TargetDistances) Targets.Add(SpawnTarget(new Vector3(0f, 0f, distance)));
@@ -107,6 +116,28 @@ namespace DALVEVIK.Host
                 : variants.Select(v => v.skillDef).FirstOrDefault(s => s.skillName.IndexOf(weapon, StringComparison.OrdinalIgnoreCase) >= 0);
             if (!choice) throw new ArgumentException($"no {weapon} primary");
             primary.SetBaseSkill(choice);
+        }
+
+        /// <summary>The loadout's skin, matched by display name, put onto the body's model; a locked skin is refused.</summary>
+        public string ChooseSkin(string name)
+        {
+            var skins = Body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
+            int index = Array.FindIndex(skins.skins, s => Language.GetString(s.nameToken).IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
+            if (index < 0) throw new ArgumentException($"no {name} skin");
+            SkinDef skin = skins.skins[index];
+            if (skin.unlockableDef && !User.userProfile.HasUnlockable(skin.unlockableDef)) return $"{Language.GetString(skin.nameToken)} is locked";
+            skins.ApplySkin(index);
+            return SkinWorn();
+        }
+
+        /// <summary>The skin worn, the body's mesh and whether the fitted suit (renderer slot 2) is shown.</summary>
+        public string SkinWorn()
+        {
+            Transform model = Body.modelLocator.modelTransform;
+            var skins = model.GetComponent<ModelSkinController>();
+            CharacterModel.RendererInfo[] renderers = model.GetComponent<CharacterModel>().baseRendererInfos;
+            return $"skin {Language.GetString(skins.skins[skins.currentSkinIndex].nameToken)}: body mesh '{((SkinnedMeshRenderer)renderers[0].renderer).sharedMesh.name}', " +
+                $"fitted suit {(renderers[2].renderer.gameObject.activeSelf ? "shown" : "hidden")}";
         }
 
         private static CharacterBody SpawnTarget(Vector3 position)

@@ -7,7 +7,7 @@ namespace DALVEVIK.Host
 {
     /// <summary>
     /// dotnet run --project examples/Host -- [inputs]. Inputs, played in order, each followed by a status line:
-    /// loadout:spear|longsword|hammer, primary|secondary|utility|special[:seconds held], jump, key:V, wait:seconds,
+    /// loadout:spear|longsword|hammer, skin:name, primary|secondary|utility|special[:seconds held], jump, key:V, wait:seconds,
     /// win:Easy|Normal|Hard, obliterate:Easy|Normal|Hard.
     /// </summary>
     public static class Program
@@ -26,6 +26,7 @@ namespace DALVEVIK.Host
                 switch (parts[0])
                 {
                     case "loadout": host.Choose(value); host.Step(GameHost.Tick); break;
+                    case "skin": Console.WriteLine(host.ChooseSkin(value)); host.Step(GameHost.Tick); break;
                     case "wait": host.Step(seconds); break;
                     case "key": host.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), value, true)); break;
                     case "win":

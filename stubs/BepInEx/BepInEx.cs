@@ -86,7 +86,10 @@ namespace BepInEx.Configuration
         internal ConfigEntry(string section, string key, T value) { Section = section; Key = key; Value = value; }
     }
 
-    /// <summary>Holds the bound entries by section and key; nothing is read from or saved to disk.</summary>
+    /// <summary>
+    /// Holds the bound entries by section and key. The file keeps "[Section]" headers, "# comment" lines and
+    /// "Key = value" lines: a key first bound is written with its default, a value a user wrote is read back.
+    /// </summary>
     public class ConfigFile
     {
         private readonly Dictionary<(string, string), object> entries = new();
@@ -96,9 +99,34 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
-            if (!entries.TryGetValue((section, key), out object entry))
-                entries[(section, key)] = entry = new ConfigEntry<T>(section, key, defaultValue);
-            return (ConfigEntry<T>)entry;
+            if (entries.TryGetValue((section, key), out object entry)) return (ConfigEntry<T>)entry;
+            var bound = new ConfigEntry<T>(section, key, defaultValue);
+            if (!ReadValues().TryGetValue((section, key), out string text))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+                string comment = string.IsNullOrEmpty(description) ? "" : $"# {description}\n";
+                File.AppendAllText(ConfigFilePath, $"[{section}]\n{comment}{key} = {defaultValue}\n\n");
+            }
+            // Only the types src/ binds are read back; a value that does not parse keeps the default.
+            else if (bound is ConfigEntry<KeyboardShortcut> shortcut && KeyboardShortcut.TryParse(text, out KeyboardShortcut value))
+                shortcut.Value = value;
+            entries[(section, key)] = bound;
+            return bound;
+        }
+
+        private Dictionary<(string, string), string> ReadValues()
+        {
+            var values = new Dictionary<(string, string), string>();
+            if (!File.Exists(ConfigFilePath)) return values;
+            string section = "";
+            foreach (string raw in File.ReadAllLines(ConfigFilePath))
+            {
+                string line = raw.Trim();
+                int equals = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
+                else if (!line.StartsWith("#") && equals > 0) values[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
+            }
+            return values;
         }
     }
 
@@ -114,6 +142,18 @@ namespace BepInEx.Configuration
         {
             if (MainKey == KeyCode.None || !Input.GetKeyDown(MainKey)) return false;
             foreach (KeyCode modifier in Modifiers ?? new KeyCode[0]) if (!Input.GetKey(modifier)) return false;
+            return true;
+        }
+
+        /// <summary>The ToString form back: key names joined by "+", the main key last.</summary>
+        public static bool TryParse(string text, out KeyboardShortcut shortcut)
+        {
+            shortcut = default;
+            string[] names = text.Split('+');
+            var keys = new KeyCode[names.Length];
+            for (int i = 0; i < names.Length; i++)
+                if (!Enum.TryParse(names[i].Trim(), true, out keys[i]) || !Enum.IsDefined(typeof(KeyCode), keys[i]) || keys[i] == KeyCode.None) return false;
+            shortcut = new KeyboardShortcut(keys[keys.Length - 1], keys[..^1]);
             return true;
         }
 

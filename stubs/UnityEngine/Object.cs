@@ -124,5 +124,12 @@ namespace UnityEngine
         internal static void Reset() { held.Clear(); pressed.Clear(); }
     }
 
-    public enum KeyCode { None = 0, V = 118 }
+    /// Unity's codes for the keys a player may bind: space, digits, letters, function keys and modifiers.
+    public enum KeyCode
+    {
+        None = 0, Space = 32, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt
+    }
 }

@@ -155,5 +155,14 @@ namespace RoR2
     public partial class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>();
+        public int currentSkinIndex { get; private set; } = -1;
+
+        /// The loadout's skin put onto this model.
+        public void ApplySkin(int skinIndex)
+        {
+            if (skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
+            skins[skinIndex].Apply(gameObject);
+            currentSkinIndex = skinIndex;
+        }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's content definitions (buffs, sounds, unlockables, effects, survivors, skins): not the real RoR2.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace RoR2
@@ -93,5 +94,37 @@ namespace RoR2
         public SkinDef[] baseSkins = Array.Empty<SkinDef>();
         public UnlockableDef unlockableDef;
         public SkinDefParams skinDefParams;
+
+        /// Puts the base skins, then this one, onto a copy of rootObject: each part the skin names under
+        /// rootObject is found at the same place under modelObject.
+        public void Apply(GameObject modelObject)
+        {
+            foreach (SkinDef baseSkin in baseSkins) if (baseSkin) baseSkin.Apply(modelObject);
+            if (!skinDefParams || !rootObject) return;
+            T Match<T>(T part) where T : Component
+            {
+                var path = new Stack<int>();
+                Transform t = part ? part.transform : null;
+                for (; t is not null && !ReferenceEquals(t, rootObject.transform); t = t.parentTransform) path.Push(t.parentTransform?.children.IndexOf(t) ?? 0);
+                if (t is null) return null;
+                Transform match = modelObject.transform;
+                foreach (int index in path) match = match && index < match.children.Count ? match.children[index] : null;
+                return match ? match.GetComponent<T>() : null;
+            }
+            var model = modelObject.GetComponent<CharacterModel>();
+            if (model && skinDefParams.rendererInfos.Length > 0)
+                model.baseRendererInfos = Array.ConvertAll(skinDefParams.rendererInfos, info => { info.renderer = Match(info.renderer); return info; });
+            foreach (var activation in skinDefParams.gameObjectActivations)
+            {
+                Transform target = Match(activation.gameObject ? activation.gameObject.transform : null);
+                if (target) target.gameObject.SetActive(activation.shouldActivate);
+            }
+            foreach (var replacement in skinDefParams.meshReplacements)
+            {
+                Renderer renderer = Match(replacement.renderer);
+                if (renderer is SkinnedMeshRenderer skinned) skinned.sharedMesh = replacement.mesh;
+                else if (renderer && renderer.TryGetComponent(out MeshFilter filter)) filter.sharedMesh = replacement.mesh;
+            }
+        }
     }
 }

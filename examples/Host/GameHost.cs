@@ -189,11 +189,12 @@ namespace DALVEVIK.Host
             }
         }
 
-        public void PressKey(KeyCode key)
+        /// <summary>A key, or a chord: all go down in the same tick, so the last sees the ones before it held.</summary>
+        public void PressKey(params KeyCode[] keys)
         {
-            Input.Press(key);
+            foreach (KeyCode key in keys) Input.Press(key);
             Step(Tick);
-            Input.Release(key);
+            foreach (KeyCode key in keys) Input.Release(key);
         }
 
         /// <summary>The run ends: a win, or obliteration, on the given difficulty.</summary>

@@ -7,8 +7,8 @@ namespace DALVEVIK.Host
 {
     /// <summary>
     /// dotnet run --project examples/Host -- [inputs]. Inputs, played in order, each followed by a status line:
-    /// loadout:spear|longsword|hammer, skin:name, primary|secondary|utility|special[:seconds held], jump, key:V, wait:seconds,
-    /// win:Easy|Normal|Hard, obliterate:Easy|Normal|Hard.
+    /// loadout:spear|longsword|hammer, skin:name, primary|secondary|utility|special[:seconds held], jump, key:V or key:LeftShift+B,
+    /// wait:seconds, win:Easy|Normal|Hard, obliterate:Easy|Normal|Hard.
     /// </summary>
     public static class Program
     {
@@ -28,7 +28,7 @@ namespace DALVEVIK.Host
                     case "loadout": host.Choose(value); host.Step(GameHost.Tick); break;
                     case "skin": Console.WriteLine(host.ChooseSkin(value)); host.Step(GameHost.Tick); break;
                     case "wait": host.Step(seconds); break;
-                    case "key": host.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), value, true)); break;
+                    case "key": host.PressKey(Array.ConvertAll(value.Split('+'), name => (KeyCode)Enum.Parse(typeof(KeyCode), name.Trim(), true))); break;
                     case "win":
                     case "obliterate":
                         host.EndRun(parts[0] == "obliterate", (DifficultyIndex)Enum.Parse(typeof(DifficultyIndex), value ?? "Normal", true));

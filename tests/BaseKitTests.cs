@@ -154,6 +154,27 @@ namespace DALVEVIK.Tests
             Assert.Empty(Engine.exceptions);
         }
 
+        /// <summary>The hammer mount in the model's frame once the arc's aim has crossed from left of the facing to right of it.</summary>
+        private Vector3 HammerArcMount(float facing)
+        {
+            Start("hammer");
+            Quaternion turn = Quaternion.Euler(0f, facing, 0f);
+            host.Body.inputBank.aimDirection = turn * new Vector3(-0.05f, 0f, 1f);
+            host.Hold("secondary", GameHost.Tick);
+            host.Body.inputBank.aimDirection = turn * new Vector3(0.05f, 0f, 1f);
+            host.Step(0.2f);
+            Transform model = host.Body.modelLocator.modelTransform;
+            return model.InverseTransformPoint(model.GetComponentsInChildren<Transform>(true).First(t => t.name == "DALVEVIK light hammer mount").position);
+        }
+
+        [Fact]
+        public void HammerArcTurnsWithTheAimFacingBackAsItDoesFacingAhead()
+        {
+            // Facing world -Z the two aims straddle the ±180 degree heading seam.
+            Assert.InRange(Vector3.Distance(HammerArcMount(0f), HammerArcMount(180f)), 0f, 0.01f);
+            Assert.Empty(Engine.exceptions);
+        }
+
         [Fact]
         public void CharacterSelectShowsDefaultSuitAndALockedMasterySkinAndTheSuitSwapsTheBody()
         {

@@ -126,6 +126,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
             string path = Path.Combine(textureDirectory, fileName);
             try {
                 if (!File.Exists(path)) return null;
+                byte[] data = File.ReadAllBytes(path);
                 // The 2x2 size is only a placeholder; LoadImage resizes the texture to the image.
                 Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, mipmaps) {
                     name = fileName,
@@ -134,7 +135,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
                 };
                 // The last argument drops the CPU-side copy after upload, so the texture can't be
                 // read back.
-                if (ImageConversion.LoadImage(texture, File.ReadAllBytes(path), true)) return texture;
+                if (ImageConversion.LoadImage(texture, data, true)) return texture;
                 // A failed decode still created a texture, so it is destroyed here.
                 UnityEngine.Object.Destroy(texture);
             } catch (Exception x) when (x is IOException || x is UnauthorizedAccessException) {

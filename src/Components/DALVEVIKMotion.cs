@@ -272,7 +272,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 				float p = hammerPhase, side = hammerStep == 1 ? -1f : 1f, windup = Ease(0f, 0.31f, p), finish = Ease(0.29f, 0.53f, p), recovery = Ease(0.7f, 1f, p);
 				// Aim yaw is taken relative to model forward and limited to 65 degrees either
 				// side. 44% of it turns the grip path.
-				float reach = hammerStep == 2 ? 0.34f : 1f, yaw = Mathf.Clamp(Mathf.Atan2(hammerAim.x, hammerAim.z) * Mathf.Rad2Deg - Mathf.Atan2(model.forward.x, model.forward.z) * Mathf.Rad2Deg, -65f, 65f);
+				float reach = hammerStep == 2 ? 0.34f : 1f, yaw = Mathf.Clamp(Mathf.DeltaAngle(Mathf.Atan2(model.forward.x, model.forward.z) * Mathf.Rad2Deg, Mathf.Atan2(hammerAim.x, hammerAim.z) * Mathf.Rad2Deg), -65f, 65f);
 				Quaternion leadTurn = Quaternion.Euler(0f, yaw * 0.44f, 0f);
 				Vector3 coil = new Vector3(0.41f * side * reach, heldHeight + 0.32f, 0.04f), drive = new Vector3(0.28f * side * reach, heldHeight - (hammerStep == 2 ? 0.87f : 0.7f), 0.85f);
 				Vector3 wield = Vector3.Slerp(liveWield, new Vector3(side * 0.27f * reach, 0.91f, -0.48f), windup);

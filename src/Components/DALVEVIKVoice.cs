@@ -87,11 +87,11 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
             // Hysteresis: the hurt line fires at 40% health or below and re-arms only at 65% or
             // above. It also waits at least 20 seconds between plays and interrupts any current
             // line.
-            if (!hurt && fraction <= 0.4f && Time.time >= nextHurt) {
-                hurt = true; nextHurt = Time.time + 20f; Play("hurt", interrupt: true);
+            if (!hurt && fraction <= 0.4f && Time.time >= nextHurt && Play("hurt", interrupt: true)) {
+                hurt = true; nextHurt = Time.time + 20f;
             } else if (fraction >= 0.65f) hurt = false;
             if (Time.time >= searchDue && fraction >= 0.65f) {
-                if (output?.Playing != true) { searchDue = float.PositiveInfinity; Play("search"); }
+                if (output?.Playing != true && Play("search")) searchDue = float.PositiveInfinity;
             }
         }
 

@@ -20,7 +20,7 @@ public sealed class TwinDragonfall:BlazeCombatState
             // Only the server summons, and only after a charge is spent. Near-vertical aim falls
             // back to facing; the target is 35m ahead unless a world hit lies within 120m.
             if(NetworkServer.active&&characterBody.TryGetComponent<DALVEVIKTwinDragonCharge>(out var charge)&&charge.Spend())
-            {var ray=GetAimRay();var heading=Vector3.ProjectOnPlane(ray.direction,Vector3.up).normalized;if(heading.sqrMagnitude<.01f)heading=transform.forward;var destination=characterBody.footPosition+heading*35f;if(Physics.Raycast(ray,out var hit,120f,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))destination=hit.point;destination=DALVEVIKTwinDragonStrike.FindTerrain(destination,9f,180f);DALVEVIKTwinDragonStrike.Summon(characterBody,destination,heading,RollCrit());}
+            {var ray=GetAimRay();var heading=Vector3.ProjectOnPlane(ray.direction,Vector3.up);heading=heading.sqrMagnitude<.01f?transform.forward:heading.normalized;var destination=characterBody.footPosition+heading*35f;if(Physics.Raycast(ray,out var hit,120f,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))destination=hit.point;destination=DALVEVIKTwinDragonStrike.FindTerrain(destination,9f,180f);DALVEVIKTwinDragonStrike.Summon(characterBody,destination,heading,RollCrit());}
         }
         ReturnWhenDone();
     }

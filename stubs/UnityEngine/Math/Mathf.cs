@@ -43,6 +43,7 @@ namespace UnityEngine
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
+        public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
 
         // 2D gradient (Perlin) noise in about [0, 1]; lattice from a fixed shuffle so it is repeatable.
         private static readonly int[] perm = BuildPermutation();

@@ -216,21 +216,21 @@ namespace ObbeZo.Survivors.DALVEVIK
             thrownSpear.AddComponent<ThrownSpearImpact>();
 
             // Temporary scene object: it is cloned into a prefab and then destroyed.
-            var template2 = new GameObject("Thrown spear template");
-            template2.AddComponent<ProjectileGhostController>();
+            var ghostTemplate = new GameObject("Thrown spear template");
+            ghostTemplate.AddComponent<ProjectileGhostController>();
             var visualRoot = new GameObject("Spear spin").transform;
-            visualRoot.SetParent(template2.transform, false);
+            visualRoot.SetParent(ghostTemplate.transform, false);
             // If the spear visual cannot be mounted, the template's own ghost is kept.
             if (DALVEVIKVisualAssets.MountThrownSpear(visualRoot))
             {
-                template2.AddComponent<ThrownSpearVisual>().spindle = visualRoot;
+                ghostTemplate.AddComponent<ThrownSpearVisual>().spindle = visualRoot;
                 // Cleared so the ghost prefab assigned next is used rather than the template's
                 // addressed ghost.
                 controller.ghostPrefabAddress = null;
                 // false: the ghost is a client-side visual and gets no network identity.
-                controller.ghostPrefab = PrefabAPI.InstantiateClone(template2, "DALVEVIKThrownSpearGhost", false);
+                controller.ghostPrefab = PrefabAPI.InstantiateClone(ghostTemplate, "DALVEVIKThrownSpearGhost", false);
             }
-            GameObject.Destroy(template2);
+            GameObject.Destroy(ghostTemplate);
 
             Modules.Content.AddProjectilePrefab(thrownSpear);
         }

@@ -31,11 +31,11 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 		internal static GameObject CreatePrefab() {
 			// Scale is not applied to the transform because EffectData.scale is read as the ring
 			// radius instead.
-			GameObject r = new GameObject("Heavenly Dragon template"); r.AddComponent<EffectComponent>().applyScale = false;
+			GameObject template = new GameObject("Heavenly Dragon template"); template.AddComponent<EffectComponent>().applyScale = false;
 			// Update destroys the object itself, so every spawn is a fresh instance built in
 			// Start.
-			VFXAttributes a = r.AddComponent<VFXAttributes>(); a.vfxPriority = VFXAttributes.VFXPriority.Always; a.vfxIntensity = VFXAttributes.VFXIntensity.High; a.DoNotPool = true; r.AddComponent<BlazeDragonVisual>();
-			GameObject f = PrefabAPI.InstantiateClone(r, "DALVEVIKHeavenlyDragonEffect", false); Object.Destroy(r); Modules.Content.CreateAndAddEffectDef(f); return f;
+			VFXAttributes attributes = template.AddComponent<VFXAttributes>(); attributes.vfxPriority = VFXAttributes.VFXPriority.Always; attributes.vfxIntensity = VFXAttributes.VFXIntensity.High; attributes.DoNotPool = true; template.AddComponent<BlazeDragonVisual>();
+			GameObject prefab = PrefabAPI.InstantiateClone(template, "DALVEVIKHeavenlyDragonEffect", false); Object.Destroy(template); Modules.Content.CreateAndAddEffectDef(prefab); return prefab;
 		}
 		internal static void CreateChaser(Transform scene, bool storm, bool radiant = false) {
 			// chaseAnchor is the scene origin in the root's space, so the moon path stays fixed to
@@ -90,11 +90,11 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			wing = ForgeWing();
 		}
 		static Material Surface(Shader shader, string label, Color color, Color emission) {
-			Material z = new Material(shader) {
+			Material material = new Material(shader) {
 				name = label, color = color
 			};
 			// The emission is set only where the shader has it, since a fallback shader may not.
-			if (z.HasProperty("_EmissionColor")) { z.EnableKeyword("_EMISSION"); z.SetColor("_EmissionColor", emission); } return z;
+			if (material.HasProperty("_EmissionColor")) { material.EnableKeyword("_EMISSION"); material.SetColor("_EmissionColor", emission); } return material;
 		}
 		void BuildRift() {
 			riftBlack = Line(transform, "Sky tear opening", RiftPoints, lightning ? new Color(.075f, .085f, .22f) : new Color(.2f, .031f, .052f), 4.9f); riftGlow = Line(transform, "Sky tear edges", RiftPoints, Edge, 2.25f); riftCore = Line(transform, "Sky tear core", RiftPoints, Highlight, .42f);
@@ -121,7 +121,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			// not chasing.
 			if (chasing || radiant) { if (pursuitFire == null) PreparePursuitArt(); }
 			PursuitArt art = radiant ? pursuitGold : lightning ? pursuitStorm : pursuitFire;
-			Material m = chasing || radiant ? art.scales : lightning ? stormScales : scales, weave = chasing || radiant ? art.belly : lightning ? stormPlates : belly, horns = chasing || radiant ? art.horn : lightning ? stormHorns : horn, eye = lightning ? stormEyes : gold;
+			Material hide = chasing || radiant ? art.scales : lightning ? stormScales : scales, weave = chasing || radiant ? art.belly : lightning ? stormPlates : belly, horns = chasing || radiant ? art.horn : lightning ? stormHorns : horn, eye = lightning ? stormEyes : gold;
 			// The chaser serpent is drawn at 2.05 times its size, which ChasePath output
 			// compensates for.
 			serpent = Child(transform, "Articulated dragon"); if (chasing) serpent.localScale = Vector3.one * 2.05f;
@@ -143,8 +143,8 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			tube.SetTriangles(body, 0, false); tube.SetTriangles(mouthLip, 1, false);
 			// The material order must match the submesh order: body scales first, then belly
 			// plates.
-			Part(serpent, "Serpentine scale plates", tube, m, Vector3.zero, Vector3.one).sharedMaterials = new[] { m, weave };
-			head = Child(serpent, "Dragon skull"); Part(head, "Skull", ellipsoid, m, new Vector3(0, .22f, 1.25f), new Vector3(3.8f, 2.7f, 4.5f)); Part(head, "Long snout", ellipsoid, weave, new Vector3(0, -.19f, 3.24f), new Vector3(2.55f, 1.42f, 3.85f)); jaw = Child(head, "Jaw hinge"); jaw.localPosition = new Vector3(0, -.69f, 1.45f); Part(jaw, "Lower jaw", ellipsoid, m, new Vector3(0, -.12f, 1.55f), new Vector3(2.55f, .72f, 3.8f));
+			Part(serpent, "Serpentine scale plates", tube, hide, Vector3.zero, Vector3.one).sharedMaterials = new[] { hide, weave };
+			head = Child(serpent, "Dragon skull"); Part(head, "Skull", ellipsoid, hide, new Vector3(0, .22f, 1.25f), new Vector3(3.8f, 2.7f, 4.5f)); Part(head, "Long snout", ellipsoid, weave, new Vector3(0, -.19f, 3.24f), new Vector3(2.55f, 1.42f, 3.85f)); jaw = Child(head, "Jaw hinge"); jaw.localPosition = new Vector3(0, -.69f, 1.45f); Part(jaw, "Lower jaw", ellipsoid, hide, new Vector3(0, -.12f, 1.55f), new Vector3(2.55f, .72f, 3.8f));
 			for (int side = -1; side <= 1; side += 2) {
 				Vector3 brow = new Vector3(side * 1.34f, .55f, 2.15f); Part(head, "Burning eye", ellipsoid, eye, brow + new Vector3(side * .11f, -.15f, .43f), new Vector3(.45f, .29f, .88f)); Part(head, "Eye ridge", ellipsoid, horns, brow + new Vector3(0, .23f, 0), new Vector3(.7f, .36f, 1.68f)); Part(head, "Swept horn", chasing ? curvedHorn : spineFin, horns, new Vector3(side * 1.36f, .94f, .94f), new Vector3(1.55f, 2.75f, 2.6f)).transform.localRotation = Quaternion.Euler(-39, -side * 23, -side * 27);
 				if (chasing) SculptPursuitHead(side, brow, art);
@@ -203,7 +203,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			// Normals come from the ring maths, so they are assigned rather than recalculated.
 			// Bounds must be refreshed because the vertices move every frame.
 			tube.vertices = tubeVertices; tube.normals = tubeNormals; tube.RecalculateBounds(); spineGlow.SetPositions(ridge);
-			if (pursuitLight) { Transform bulb = pursuitLight.transform; Vector3 shoulder = backbone[2], body2 = (backbone[0] - backbone[3]).normalized; bulb.localPosition = shoulder + body2 * 4.5f + new Vector3(lightning ? -3.9f : 3.9f, 2.5f, 0); pursuitLight.intensity = body * Mathf.Lerp(2.3f, 5.8f, progress); }
+			if (pursuitLight) { Transform bulb = pursuitLight.transform; Vector3 shoulder = backbone[2], forward = (backbone[0] - backbone[3]).normalized; bulb.localPosition = shoulder + forward * 4.5f + new Vector3(lightning ? -3.9f : 3.9f, 2.5f, 0); pursuitLight.intensity = body * Mathf.Lerp(2.3f, 5.8f, progress); }
 			// The 2.39996 rad step spreads the filaments evenly. Filament i is 13.4 - i long.
 			if (radiant) for (int i = 0; i < goldenBreath.Length; i++) { var beam = goldenBreath[i]; float fill = body * (.44f + .49f * Mathf.Pow(progress, 1.8f)); DALVEVIKRadiance.Paint(beam, i < 2 ? Highlight : Edge, fill, (.42f - i * .045f) * body); for (int j = 0; j < beam.positionCount; j++) { float along = j / (float)(beam.positionCount - 1), angle = i * 2.39996f + along * 9 + age * 14, spread = along * (1.2f + i * .27f); beam.SetPosition(j, new Vector3(Mathf.Cos(angle) * spread, -.85f * along + Mathf.Sin(angle) * spread, along * (13.4f - i))); } }
 			else if (lightning) { int frame = (int)(age * 27); for (int i = 0; i < breathForks.Length; i++) breathForks[i].Draw(Vector3.zero, new Vector3((i - 1) * 2.4f, -1.3f - i * .46f, 7.5f + i * 2.5f), 1.7f, .18f, body * (.58f + .37f * DALVEVIKLightning.Jitter(frame + i)), frame + i * 37); }

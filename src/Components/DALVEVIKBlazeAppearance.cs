@@ -72,12 +72,12 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
             // jet stays parented to the bone.
             root.transform.SetPositionAndRotation(bone.position + model.TransformVector(offset),
                 RoR2.Util.QuaternionSafeLookRotation(Vector3.down));
-            ParticleSystem main = AddFlame(root, size, rate, speed, false, DALVEVIKFireArt.Flame);
-            var mainModule = main.main; mainModule.startColor = Color.white;
-            mainModule.startRotation = new ParticleSystem.MinMaxCurve(-0.9f, 0.9f);
-            DALVEVIKFireArt.AnimateFlame(main, 0.8f);
-            DALVEVIKFireArt.Cool(main, Color.white, new Color(0.80f, 0.33f, 0.11f), 0.96f);
-            var wind = main.noise; wind.enabled = true; wind.strength = 0.37f;
+            ParticleSystem flame = AddFlame(root, size, rate, speed, false, DALVEVIKFireArt.Flame);
+            var main = flame.main; main.startColor = Color.white;
+            main.startRotation = new ParticleSystem.MinMaxCurve(-0.9f, 0.9f);
+            DALVEVIKFireArt.AnimateFlame(flame, 0.8f);
+            DALVEVIKFireArt.Cool(flame, Color.white, new Color(0.80f, 0.33f, 0.11f), 0.96f);
+            var wind = flame.noise; wind.enabled = true; wind.strength = 0.37f;
             wind.frequency = 1.7f; wind.scrollSpeed = 1.3f;
             GameObject cinderRoot = new GameObject("Trailing cinders");
             cinderRoot.transform.SetParent(root.transform, false);
@@ -100,11 +100,11 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 
         internal static ParticleSystem AddFlame(GameObject root, float size, float rate, float speed,
                 bool local, Material material = null) {
-            ParticleSystem results = root.AddComponent<ParticleSystem>();
+            ParticleSystem system = root.AddComponent<ParticleSystem>();
             // The system is stopped and cleared before its modules are set. Play at the end starts
             // it with the final settings.
-            results.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-            var main = results.main;
+            system.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+            var main = system.main;
             main.loop = true; main.playOnAwake = true;
             // World space lets particles trail behind a moving bone.
             main.simulationSpace = local ? ParticleSystemSimulationSpace.Local : ParticleSystemSimulationSpace.World;
@@ -115,21 +115,21 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
             main.startLifetime = new ParticleSystem.MinMaxCurve(0.20f, 0.55f);
             main.startColor = new ParticleSystem.MinMaxGradient(
                 new Color(1f, 0.40f, 0.075f), new Color(1f, 0.89f, 0.45f));
-            var emission = results.emission; emission.rateOverTime = rate;
-            var shape = results.shape;
+            var emission = system.emission; emission.rateOverTime = rate;
+            var shape = system.shape;
             shape.enabled = true; shape.shapeType = ParticleSystemShapeType.Cone;
             shape.angle = 15f; shape.radius = size * 0.21f;
-            var size2 = results.sizeOverLifetime; size2.enabled = true;
+            var sizeOverLifetime = system.sizeOverLifetime; sizeOverLifetime.enabled = true;
             // Particles start at 38 % size, peak at 17 % of their life, and shrink to 5 %.
-            size2.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
+            sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
                 new Keyframe(0.00f, 0.38f), new Keyframe(0.17f, 1.00f), new Keyframe(1.00f, 0.05f)));
-            var renderer = results.GetComponent<ParticleSystemRenderer>();
+            var renderer = system.GetComponent<ParticleSystemRenderer>();
             renderer.sharedMaterial = material != null ? material : DALVEVIKAssets.blazeFlameMaterial;
             renderer.renderMode = ParticleSystemRenderMode.Billboard;
             renderer.shadowCastingMode = ShadowCastingMode.Off; renderer.receiveShadows = false;
             renderer.maxParticleSize = 0.24f;
-            results.Play();
-            return results;
+            system.Play();
+            return system;
         }
     }
 }

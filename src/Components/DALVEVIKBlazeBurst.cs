@@ -41,20 +41,20 @@ internal sealed class DALVEVIKBlazeBurst : MonoBehaviour {
     }
 
     private static GameObject CreatePrefab(string name, Kind kind) {
-        GameObject local = new(name + " template");
-        EffectComponent effect = local.AddComponent<EffectComponent>();
+        GameObject template = new(name + " template");
+        EffectComponent effect = template.AddComponent<EffectComponent>();
         effect.applyScale = false;
         effect.positionAtReferencedTransform = false;
-        VFXAttributes attrs = local.AddComponent<VFXAttributes>();
+        VFXAttributes attrs = template.AddComponent<VFXAttributes>();
         attrs.vfxPriority = VFXAttributes.VFXPriority.Always;
         attrs.vfxIntensity = VFXAttributes.VFXIntensity.High;
         // Start builds the layers once per instance and destroys the object, so each spawn needs a
         // fresh instance rather than a pooled one.
         attrs.DoNotPool = true;
-        local.AddComponent<DALVEVIKBlazeBurst>().fixedKind = kind;
-        GameObject result = PrefabAPI.InstantiateClone(local, name, false);
+        template.AddComponent<DALVEVIKBlazeBurst>().fixedKind = kind;
+        GameObject result = PrefabAPI.InstantiateClone(template, name, false);
         // Only the registered clone is kept; the scene template is discarded.
-        UnityEngine.Object.Destroy(local);
+        UnityEngine.Object.Destroy(template);
         Content.CreateAndAddEffectDef(result);
         return result;
     }

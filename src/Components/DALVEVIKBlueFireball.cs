@@ -55,29 +55,29 @@ internal static class DALVEVIKBlueFireball {
     private static GameObject CreateGhost() {
         // Ensures BlueFlame is loaded before the layers use it.
         DALVEVIKFireArt.Prepare();
-        GameObject local = new("Blue fireball ghost template");
-        local.AddComponent<ProjectileGhostController>();
+        GameObject template = new("Blue fireball ghost template");
+        template.AddComponent<ProjectileGhostController>();
         // The core is tight and local. The exhaust emits faster with stronger noise, so it reads
         // as a trail.
-        ParticleSystem core = CreateLayer(local.transform, "White-hot blue core", 0.96f, 64f, 3.1f, true);
+        ParticleSystem core = CreateLayer(template.transform, "White-hot blue core", 0.96f, 64f, 3.1f, true);
         ParticleSystem.MainModule coreMain = core.main;
         coreMain.startLifetime = new ParticleSystem.MinMaxCurve(0.09f, 0.2f);
         ParticleSystem.ShapeModule shape = core.shape;
         shape.shapeType = ParticleSystemShapeType.Sphere;
         shape.radius = 0.23f;
-        ParticleSystem trail = CreateLayer(local.transform, "Turbulent blue exhaust", 0.7f, 125f, 4.4f, false);
+        ParticleSystem trail = CreateLayer(template.transform, "Turbulent blue exhaust", 0.7f, 125f, 4.4f, false);
         ParticleSystem.MainModule trailMain = trail.main;
         trailMain.startLifetime = new ParticleSystem.MinMaxCurve(0.1f, 0.23f);
         ParticleSystem.ShapeModule trailShape = trail.shape;
         trailShape.angle = 25f;
         trailShape.radius = 0.18f;
-        Light light = local.AddComponent<Light>();
+        Light light = template.AddComponent<Light>();
         light.color = new Color(0.15f, 0.57f, 1f);
         light.range = 4.5f;
         light.intensity = 1.7f;
         light.shadows = LightShadows.None;
-        GameObject ghost = PrefabAPI.InstantiateClone(local, "DALVEVIKBlueFireballGhost", false);
-        Object.Destroy(local);
+        GameObject ghost = PrefabAPI.InstantiateClone(template, "DALVEVIKBlueFireballGhost", false);
+        Object.Destroy(template);
         return ghost;
     }
 

@@ -33,12 +33,12 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
         /// </summary>
         internal static void Prepare() {
             if (Flame) return;
-            Shader additive = Shader.Find("Sprites/Default");
-            if (!additive) return;
+            Shader sprite = Shader.Find("Sprites/Default");
+            if (!sprite) return;
             // A file atlas must use the same 4x4 frame grid that AnimateFlame sets up.
-            Flame = Material(additive, "DALVEVIK moving flame", LoadAtlas("flame.png") ?? PaintFlame(false));
-            BlueFlame = Material(additive, "DALVEVIK blue combustion", LoadAtlas("blue-flame.png") ?? PaintFlame(true));
-            Smoke = Material(additive, "DALVEVIK turbulent smoke", Paint(96, 96, "DALVEVIK drifting ash", (x, y) => {
+            Flame = Material(sprite, "DALVEVIK moving flame", LoadAtlas("flame.png") ?? PaintFlame(false));
+            BlueFlame = Material(sprite, "DALVEVIK blue combustion", LoadAtlas("blue-flame.png") ?? PaintFlame(true));
+            Smoke = Material(sprite, "DALVEVIK turbulent smoke", Paint(96, 96, "DALVEVIK drifting ash", (x, y) => {
                 // The +0.5 samples pixel centres, so u and v run from about 0.005 to 0.995.
                 float u = (x + 0.5f) / 96f, v = (y + 0.5f) / 96f;
                 // 1 at the centre, 0 on the inscribed circle and negative in the corners, so the
@@ -48,7 +48,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
                 float breakup = Mathf.PerlinNoise(u * 10.9f + body * 2.2f, v * 13.0f);
                 return new Color(0.78f, 0.70f, 0.66f, Smooth(0.04f, 0.82f, spherical * (body * 0.7f + breakup * 0.32f)));
             }));
-            Spark = Material(additive, "DALVEVIK cinder streak", Paint(24, 40, "DALVEVIK ember streak", (x, y) => {
+            Spark = Material(sprite, "DALVEVIK cinder streak", Paint(24, 40, "DALVEVIK ember streak", (x, y) => {
                 float across = (x + 0.5f) / 24f * 2f - 1f;
                 float along = (y + 0.5f) / 40f;
                 // Brightest on the centre line at 74% of the height, falling off faster across
@@ -95,14 +95,14 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
         /// give one pass per lifetime.
         /// </summary>
         internal static void AnimateFlame(ParticleSystem system, float cycles) {
-            ParticleSystem.TextureSheetAnimationModule a = system.textureSheetAnimation;
-            a.enabled = true;
-            a.numTilesX = 4;
-            a.numTilesY = 4;
+            ParticleSystem.TextureSheetAnimationModule sheet = system.textureSheetAnimation;
+            sheet.enabled = true;
+            sheet.numTilesX = 4;
+            sheet.numTilesY = 4;
             // A random start frame keeps neighbouring particles out of step.
-            a.startFrame = new ParticleSystem.MinMaxCurve(0f, 0.999f);
-            a.cycleCount = Mathf.Clamp(Mathf.RoundToInt(cycles), 1, 2);
-            a.frameOverTime = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0, 0, 1, 1));
+            sheet.startFrame = new ParticleSystem.MinMaxCurve(0f, 0.999f);
+            sheet.cycleCount = Mathf.Clamp(Mathf.RoundToInt(cycles), 1, 2);
+            sheet.frameOverTime = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0, 0, 1, 1));
         }
 
         /// <summary>

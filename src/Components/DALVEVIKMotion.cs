@@ -623,19 +623,19 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 			// The body can appear after Start, so it is looked up again once the character model
 			// has one.
 			if (!body && characterModel && characterModel.body) ResolveBody();
-			int rank = DALVEVIKTransformation.Rank(body); bool heavyUnarmed = DALVEVIKWeaponComponent.UsesLongsword(body), hammerUnarmed = DALVEVIKWeaponComponent.UsesLightHammer(body);
+			int rank = DALVEVIKTransformation.Rank(body); bool usesLongsword = DALVEVIKWeaponComponent.UsesLongsword(body), usesHammer = DALVEVIKWeaponComponent.UsesLightHammer(body);
 			// The spear shows only in base form with neither alternate weapon, and is hidden from
 			// 39% to 84% of a throw.
-			bool showSpear = rank == 0 && !heavyUnarmed && !hammerUnarmed && (!throwing || throwPhase < 0.39f || throwPhase >= 0.84f);
+			bool showSpear = rank == 0 && !usesLongsword && !usesHammer && (!throwing || throwPhase < 0.39f || throwPhase >= 0.84f);
 			if (showSpear != spear.mount.gameObject.activeSelf) spear.mount.gameObject.SetActive(showSpear);
 			bool invisible = characterModel && characterModel.invisibilityCount > 0;
-			bool longswordReady = PresentLongsword(rank == 0 && heavyUnarmed && !invisible);
-			bool hammerReady = PresentHammer(rank == 0 && hammerUnarmed && !invisible);
+			bool longswordReady = PresentLongsword(rank == 0 && usesLongsword && !invisible);
+			bool hammerReady = PresentHammer(rank == 0 && usesHammer && !invisible);
 			// The awakening scene takes the whole pose. The form is shown as rank 0 for its first
 			// 1.29 seconds.
 			if (bodyState && bodyState.state is IgnitionAwakening awakening) {
 				AnimateAwakening(awakening.SceneAge);
-				blazeAppearance.Present(invisible || awakening.SceneAge < 1.29f ? 0 : rank, false, Vector3.zero, heavyUnarmed, 0f, hammerUnarmed);
+				blazeAppearance.Present(invisible || awakening.SceneAge < 1.29f ? 0 : rank, false, Vector3.zero, usesLongsword, 0f, usesHammer);
 				return;
 			}
 			// Transformed forms return before any spear, longsword or hammer pose.
@@ -646,21 +646,21 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 				AnimateCalmIdle(dt, !flying && blazeState == null, false);
 				AnimateBrawler(flying);
 				float castGlow = blazeState != null ? Mathf.Sin(Mathf.Clamp01(blazePhase) * Mathf.PI) * 0.92f : 0f;
-				blazeAppearance.Present(invisible ? 0 : rank, flying, body.characterMotor ? body.characterMotor.velocity : Vector3.zero, heavyUnarmed, castGlow, hammerUnarmed);
+				blazeAppearance.Present(invisible ? 0 : rank, flying, body.characterMotor ? body.characterMotor.velocity : Vector3.zero, usesLongsword, castGlow, usesHammer);
 				return;
 			}
-			blazeAppearance.Present(0, false, Vector3.zero, heavyUnarmed, 0f, hammerUnarmed);
+			blazeAppearance.Present(0, false, Vector3.zero, usesLongsword, 0f, usesHammer);
 			// The spear first follows the hand, and later poses this frame may re-aim it.
 			spear.FollowHand(spear.carry.rotation);
 			// With no body only the feet are straightened, and the idle then counts as grounded.
 			if (!body) {
 				leftLeg.StraightenFoot(model, -1f, 0.85f); rightLeg.StraightenFoot(model, 1f, 0.85f);
-			} else AnimateLocomotion(dt, heavyUnarmed || hammerUnarmed);
-			if (hammerUnarmed) {
+			} else AnimateLocomotion(dt, usesLongsword || usesHammer);
+			if (usesHammer) {
 				AnimateCalmIdle(dt, !hammerAttack && domePose < 0.01f, true);
 				if (domePose > 0.001f) CastDome(domePose);
 				if (hammerReady) AnimateHammer(dt);
-			} else if (heavyUnarmed) {
+			} else if (usesLongsword) {
 				AnimateCalmIdle(dt, !swordAttack && domePose < 0.01f, true);
 				if (domePose > 0.001f) CastDome(domePose);
 				if (longswordReady) AnimateLongsword(dt);

@@ -37,9 +37,9 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
             Vector3 center = head.position + up * 0.3f;
             // Growth flattens with rank. Rank 1 gives a radius of about 0.44 and a lift of 0.39,
             // and the two approach 0.71 and 0.76.
-            float narrow = Mathf.Log(1f + rank);
-            float radius = 0.34f + 0.37f * narrow / (1.85f + narrow);
-            float lift = 0.25f + 0.51f * narrow / (1.90f + narrow);
+            float growth = Mathf.Log(1f + rank);
+            float radius = 0.34f + 0.37f * growth / (1.85f + growth);
+            float lift = 0.25f + 0.51f * growth / (1.90f + growth);
             // Arcs change shape 26 times a second.
             int phase = (int)(Time.time * 26f);
             for (int i = 0; i < crown.Length; i++) {

@@ -333,7 +333,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
                 if (index < 0) throw new InvalidDataException("DALVEVIK rig is missing " + name + ".");
                 return index;
             }
-            internal Rig(BinaryReader reader, string name, Material suitShader = null) {
+            internal Rig(BinaryReader reader, string name, Material suitMaterial = null) {
                 bones = new Bone[ReadCount(reader, 160, "bone")];
                 Matrix4x4[] bind = new Matrix4x4[bones.Length], pose = new Matrix4x4[bones.Length];
                 for (int i = 0; i < bones.Length; i++) {
@@ -381,9 +381,9 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
                 // This frees the CPU copy of the mesh. The suit is therefore built from the local
                 // arrays, not read back from the mesh.
                 mesh.UploadMeshData(true);
-                if (suitShader) {
+                if (suitMaterial) {
                     string[] names = Array.ConvertAll(bones, bone => bone.name);
-                    suit = new DALVEVIKSuit(positions, normals, uvs, skinning, triangles, pose, names, suitShader);
+                    suit = new DALVEVIKSuit(positions, normals, uvs, skinning, triangles, pose, names, suitMaterial);
                 }
             }
             internal SkinnedMeshRenderer CreateSuitRenderer(SkinnedMeshRenderer bodyRenderer) {

@@ -352,7 +352,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 					Vector3 innerEdge = Vector3.Lerp(Vector3.Lerp(WingWrist, Vector3.zero, centreGap), outer, across); innerEdge.y += Mathf.Sin(across * Mathf.PI) * (.62f - billow * .54f); vertices.Add(innerEdge);
 					uv.Add(new Vector2((finger + along) / (WingTips.Length - 1f), across));
 					// a + 10 is the same column in the next row; each row has 10 vertices.
-					if (row != 11 && column != 9) { int a = start + row * 10 + column; triangles.AddRange(new[] { a, a + 9 + 1, a + 1, a + 1, a + 9 + 1, a + 9 + 2 }); }
+					if (row != 11 && column != 9) { int a = start + row * 10 + column; triangles.AddRange(new[] { a, a + 10, a + 1, a + 1, a + 10, a + 11 }); }
 				}
 			}
 			// The back face is built the same way as in ForgeWing: copied vertices plus reversed

@@ -159,7 +159,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
             texture.Apply(false, true);
             return texture;
         }
-        private static Material Material(Shader shader, string label, Texture texture) { Material material = new Material(shader) { name = label, mainTexture = texture }; return material; }
+        private static Material Material(Shader shader, string label, Texture texture) => new Material(shader) { name = label, mainTexture = texture };
         /// <summary>
         /// 0 at or below low, 1 at or above high, eased in between; InverseLerp clamps the input.
         /// </summary>

@@ -103,8 +103,8 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
                 description = "Awakening"; trackFraction = 1f - awakening / 2.82f; color = lightning ? Ice : Gold;
             } else if (rank > 0) {
                 description = DALVEVIKTransformation.HasDragonPower(rank)
-                    ? string.Format("{0:N0}s  ·  Dragon Convergence", Math.Ceiling((double) remaining))
-                    : string.Format("{0:N0}s remaining", Math.Ceiling((double) remaining));
+                    ? string.Format("{0:N0}s  ·  Dragon Convergence", Math.Ceiling(remaining))
+                    : string.Format("{0:N0}s remaining", Math.Ceiling(remaining));
                 trackFraction = remaining / DALVEVIKTransformation.Duration(rank);
                 // Switches back to ember or electric for the last 2 seconds.
                 if (remaining > 2f) color = lightning ? Ice : Gold;

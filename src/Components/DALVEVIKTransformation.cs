@@ -46,7 +46,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
         /// </summary>
         internal static int Rank(CharacterBody body)
         {
-            if (!body || !DALVEVIKBuffs.ignition || (int)DALVEVIKBuffs.ignition.buffIndex == -1)
+            if (!body || !DALVEVIKBuffs.ignition || DALVEVIKBuffs.ignition.buffIndex == BuffIndex.None)
             {
                 return 0;
             }
@@ -94,7 +94,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
         internal int ChargePercent => body.GetBuffCount(DALVEVIKBuffs.ignitionCharge);
 
         internal int CompletedRank =>
-            DALVEVIKBuffs.ignitionProgress && (int)DALVEVIKBuffs.ignitionProgress.buffIndex != -1
+            DALVEVIKBuffs.ignitionProgress && DALVEVIKBuffs.ignitionProgress.buffIndex != BuffIndex.None
                 ? body.GetBuffCount(DALVEVIKBuffs.ignitionProgress)
                 : 0;
 
@@ -265,7 +265,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
             // A new body starts without the progress buff. Once, on the server, copy the master's
             // stored rank into it and rescale health to keep the fraction.
             if (!restoredProgress && NetworkServer.active && body.master &&
-                (int)DALVEVIKBuffs.ignitionProgress.buffIndex != -1)
+                DALVEVIKBuffs.ignitionProgress.buffIndex != BuffIndex.None)
             {
                 restoredProgress = true;
                 var progress = body.master.GetComponent<DALVEVIKIgnitionProgress>();
@@ -594,7 +594,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
             : "V";
 
         internal int Percent =>
-            DALVEVIKBuffs.twinDragonCharge && (int)DALVEVIKBuffs.twinDragonCharge.buffIndex != -1
+            DALVEVIKBuffs.twinDragonCharge && DALVEVIKBuffs.twinDragonCharge.buffIndex != BuffIndex.None
                 ? body.GetBuffCount(DALVEVIKBuffs.twinDragonCharge)
                 : 0;
 
@@ -695,7 +695,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
         private void Restore()
         {
             if (restored || !body.master ||
-                !DALVEVIKBuffs.twinDragonCharge || (int)DALVEVIKBuffs.twinDragonCharge.buffIndex == -1)
+                !DALVEVIKBuffs.twinDragonCharge || DALVEVIKBuffs.twinDragonCharge.buffIndex == BuffIndex.None)
             {
                 return;
             }
@@ -720,7 +720,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
             int percent = damage >= RequiredDamage
                 ? 100
                 : Mathf.FloorToInt(damage * 100f / RequiredDamage);
-            if (DALVEVIKBuffs.twinDragonCharge && (int)DALVEVIKBuffs.twinDragonCharge.buffIndex != -1 &&
+            if (DALVEVIKBuffs.twinDragonCharge && DALVEVIKBuffs.twinDragonCharge.buffIndex != BuffIndex.None &&
                 percent != Percent)
             {
                 body.SetBuffCount(DALVEVIKBuffs.twinDragonCharge.buffIndex, percent);

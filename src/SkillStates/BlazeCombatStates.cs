@@ -116,7 +116,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
                 procCoefficient = 1,
                 damageType = new DamageTypeCombo
                 {
-                    damageType = DamageType.IgniteOnHit | (DamageType)131072,
+                    damageType = DamageType.IgniteOnHit | DamageType.AOE,
                     damageSource = source
                 }
             }.Fire();
@@ -222,7 +222,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
                 damage = damageStat * 4.1f,
                 damageTypeOverride = new DamageTypeCombo
                 {
-                    damageType = DamageType.IgniteOnHit | (DamageType)131072,
+                    damageType = DamageType.IgniteOnHit | DamageType.AOE,
                     damageSource = DamageSource.Primary
                 },
                 damageColorIndex = DamageColorIndex.Default,

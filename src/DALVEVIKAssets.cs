@@ -192,9 +192,9 @@ namespace ObbeZo.Survivors.DALVEVIK
             // The template is assumed to carry these components; they are not null-checked.
             var controller = thrownSpear.GetComponent<ProjectileController>();
             var motion = thrownSpear.GetComponent<ProjectileSimple>();
-            motion.desiredForwardSpeed = 62;
+            motion.desiredForwardSpeed = DALVEVIKStaticValues.spearThrowSpeed;
             // 100 / 62 ≈ 1.61 s of flight.
-            motion.lifetime = 100f / 62f; // 62 metres per second for 100 metres
+            motion.lifetime = DALVEVIKStaticValues.spearThrowRange / DALVEVIKStaticValues.spearThrowSpeed;
             motion.enableVelocityOverLifetime = false;
             motion.oscillate = false;
             var body = thrownSpear.GetComponent<Rigidbody>();

@@ -68,7 +68,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 
         internal static void Dome(Vector3 position)
         {
-            Spawn(new EffectData { origin = position, genericUInt = 2u, scale = 20f });
+            Spawn(new EffectData { origin = position, genericUInt = 2u, scale = DALVEVIKStaticValues.fireDomeRadius });
         }
 
         private static void Spawn(EffectData effect)
@@ -87,7 +87,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
             size = Mathf.Clamp(data.scale, 0.15f, 160f);
             bool discharge = pattern == Pattern.Discharge;
             bool dome = pattern == Pattern.Dome || pattern == Pattern.Impact;
-            life = pattern == Pattern.Dome ? 7f : pattern == Pattern.Impact ? 0.74f : discharge ? 0.47f : 0.43f;
+            life = pattern == Pattern.Dome ? DALVEVIKStaticValues.fireDomeDuration : pattern == Pattern.Impact ? 0.74f : discharge ? 0.47f : 0.43f;
             // A discharge needs 1 core + DischargeBranches + DischargeForks = 10 channels; the
             // forks use indices 7 to 9.
             int branches = pattern == Pattern.Dome ? 12 : pattern == Pattern.Impact ? 9 : discharge ? 10 : 7;
@@ -257,8 +257,8 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 
         private void DrawDome(int epoch)
         {
-            // 20 matches the scale Dome() sends.
-            float radius = FireDomeField.RadiusAt(age, 20f);
+            // Matches the scale Dome() sends.
+            float radius = FireDomeField.RadiusAt(age, DALVEVIKStaticValues.fireDomeRadius);
             // Fades out over the last 0.4 s of life, e.g. from 6.6 s for the 7 s dome, on top of a
             // slow dimming from 0.72 to 0.28.
             float alpha = Mathf.Clamp01((life - age) * 2.5f) * Mathf.Lerp(0.72f, 0.28f, Mathf.Clamp01(age * 0.5f));

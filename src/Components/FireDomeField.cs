@@ -22,8 +22,8 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 		/// Ease-out growth from 12% to full radius over 0.65 s. For example, age 0.325 gives 1 −
 		/// 0.5² = 0.75 → lerp(0.12, 1, 0.75) = 0.78 → 15.6 m at radius 20.
 		/// </summary>
-		internal static float RadiusAt(float age, float radius = 20f) {
-			float normalized = Mathf.Clamp01(age / 0.65f);
+		internal static float RadiusAt(float age, float radius = DALVEVIKStaticValues.fireDomeRadius) {
+			float normalized = Mathf.Clamp01(age / DALVEVIKStaticValues.fireDomeExpansionTime);
 			return Mathf.Lerp(0.12f, 1f, 1f - Mathf.Pow(1f - normalized, 2f)) * radius;
 		}
 
@@ -34,17 +34,17 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			field.center = center;
 			field.lightning = lightning;
 			field.radiant = radiant;
-			field.maximumRadius = radiant ? 60f : 20f;
+			field.maximumRadius = radiant ? DALVEVIKStaticValues.radiantDomeRadius : DALVEVIKStaticValues.fireDomeRadius;
 			field.transform.position = center;
 			if (radiant) {
-				DALVEVIKRadiance.Spawn(DALVEVIKRadiance.Shape.Dome, center, Vector3.forward, field.maximumRadius, 7f);
+				DALVEVIKRadiance.Spawn(DALVEVIKRadiance.Shape.Dome, center, Vector3.forward, field.maximumRadius, DALVEVIKStaticValues.fireDomeDuration);
 			} else if (lightning) {
 				DALVEVIKLightning.Dome(center);
 			} else {
 				DotController.DotDef burn = DotController.GetDotDef(DotController.DotIndex.Burn);
 				// Divides out the burn's own coefficient and scales by its tick interval, so
 				// coefficient × multiplier / interval is always 1.8.
-				field.burnMultiplier = 1.8f * burn.interval / burn.damageCoefficient;
+				field.burnMultiplier = DALVEVIKStaticValues.fireDomeBurnPerSecond * burn.interval / burn.damageCoefficient;
 				EffectManager.SpawnEffect(DALVEVIKAssets.fireDomeEffect, new EffectData { origin = center }, true);
 				DALVEVIKBlazeBurst.Spawn(center, owner.transform.forward, 5.8f, DALVEVIKBlazeBurst.Kind.Dome);
 			}
@@ -54,7 +54,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 		private void FixedUpdate() {
 			age += Time.fixedDeltaTime;
 			// The field ends after 7 s, or as soon as the owner or the run is gone.
-			if (!owner || age >= 7f || !Run.instance) {
+			if (!owner || age >= DALVEVIKStaticValues.fireDomeDuration || !Run.instance) {
 				Log.Debug($"DALVEVIK {Element} dome: struck {ignited.Count} distinct targets.");
 				Destroy(gameObject);
 				return;
@@ -62,7 +62,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			if (age < nextPulse) {
 				return;
 			}
-			bool expanding = age <= 0.65f;
+			bool expanding = age <= DALVEVIKStaticValues.fireDomeExpansionTime;
 			// Pulses every 0.12 s while expanding, so targets are caught as the edge passes. After
 			// that it pulses every 0.5 s.
 			nextPulse = age + (expanding ? 0.12f : PulseInterval);
@@ -112,7 +112,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			var damage = new DamageInfo {
 				attacker = owner.gameObject,
 				inflictor = gameObject,
-				damage = owner.damage * (expanding ? 4.5f : 0.9f),
+				damage = owner.damage * (expanding ? DALVEVIKStaticValues.fireDomeEruptionDamage : 0.9f),
 				position = targetPosition,
 				force = expanding ? Vector3.up * 360f : Vector3.zero,
 				procCoefficient = 0f
@@ -129,7 +129,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			var health = target.healthComponent;
 			if (eruption) {
 				var hit = new DamageInfo {
-					attacker = owner.gameObject, inflictor = gameObject, damage = owner.damage * 4.5f,
+					attacker = owner.gameObject, inflictor = gameObject, damage = owner.damage * DALVEVIKStaticValues.fireDomeEruptionDamage,
 					position = target.corePosition,
 					force = (target.corePosition - center).normalized * 400f + Vector3.up * 360f,
 					damageType = new DamageTypeCombo {

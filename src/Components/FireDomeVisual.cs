@@ -110,7 +110,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 		private void CaptureTerrain() {
 			for (int sector = 0; sector < GroundSamples; ++sector) {
 				float angle = sector * 2f * Mathf.PI / GroundSamples;
-				Vector3 edge = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * 20f;
+				Vector3 edge = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * DALVEVIKStaticValues.fireDomeRadius;
 				// Casts from 4.5 m above the rim down 8 m, so only ground between +4.5 m and −3.5
 				// m of the center height is captured.
 				if (Physics.Raycast(transform.position + edge + Vector3.up * 4.5f, Vector3.down,
@@ -173,7 +173,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 				return;
 			}
 			// Goes from 1 to 0 between 5.9 s and 7 s, matching the damage field's 7 s life.
-			float collapse = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(5.9f, 7f, age));
+			float collapse = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(5.9f, DALVEVIKStaticValues.fireDomeDuration, age));
 			float flicker = Mathf.PerlinNoise(age * 4.75f, 31.4f);
 			// The exp term is a brief opening flash, for example +1.5 at age 0 and about +0.12 at
 			// 0.5 s.
@@ -187,8 +187,8 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 		}
 
 		private void EmitFrame(float collapse) {
-			float radius = FireDomeField.RadiusAt(age, 20f);
-			float normalizedRadius = radius / 20f;
+			float radius = FireDomeField.RadiusAt(age, DALVEVIKStaticValues.fireDomeRadius);
+			float normalizedRadius = radius / DALVEVIKStaticValues.fireDomeRadius;
 			// At full radius with no collapse this is 25 per step. At the starting radius, 25 ×
 			// lerp(0.64, 1, 0.12) ≈ 17.
 			int count = Mathf.RoundToInt(25f * collapse * Mathf.Lerp(0.64f, 1f, normalizedRadius));
@@ -238,7 +238,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			int sector = Mathf.Clamp(Mathf.FloorToInt(angle * GroundSamples / (2f * Mathf.PI)), 0, GroundSamples - 1);
 			// The terrain offset scales with the current radius and is fully faded above height
 			// 0.25, so only the base hugs the ground.
-			float ground = groundHeight[sector] * (radius / 20f) * (1f - Mathf.Clamp01(height * 4f));
+			float ground = groundHeight[sector] * (radius / DALVEVIKStaticValues.fireDomeRadius) * (1f - Mathf.Clamp01(height * 4f));
 			return new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (horizontal + (swirl - 0.5f) * 2.25f)
 				+ Vector3.up * (height * radius + ground + 0.47f);
 		}

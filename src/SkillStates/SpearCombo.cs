@@ -33,7 +33,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
             hitboxGroupName = DALVEVIKMotion.HitBoxGroup;
             damageType = DamageTypeCombo.GenericPrimary;
             // The slam deals double damage, runs 1.04 s, and opens its hit window at 60–67%.
-            damageCoefficient = slam ? 5.6f : 2.8f;
+            damageCoefficient = slam ? DALVEVIKStaticValues.spearSlamDamageCoefficient : DALVEVIKStaticValues.spearDamageCoefficient;
             baseDuration = slam ? 1.04f : swingIndex == 0 ? .64f : .67f;
             attackStartPercentTime = slam ? .60f : .28f;
             attackEndPercentTime = slam ? .67f : .72f;
@@ -73,7 +73,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
                 GameObject slamEffect = DALVEVIKAssets.spearSlamEffect ? DALVEVIKAssets.spearSlamEffect
                     : hitEffectPrefab;
                 if (slamEffect) EffectManager.SpawnEffect(slamEffect, new EffectData {
-                    origin = impactPoint, rotation = Quaternion.FromToRotation(Vector3.up, normal), scale = 10f }, true);
+                    origin = impactPoint, rotation = Quaternion.FromToRotation(Vector3.up, normal), scale = DALVEVIKStaticValues.spearSlamRadius }, true);
                 Log.Debug("DALVEVIK spear: overhead slam impact.");
             }
         }
@@ -89,7 +89,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
             BlastAttack.Result result = new BlastAttack {
                 attacker = gameObject, inflictor = gameObject, teamIndex = GetTeam(),
                 attackerFiltering = AttackerFiltering.NeverHitSelf, baseDamage = damageCoefficient * damageStat,
-                baseForce = 950f, position = impactPoint, radius = 10f,
+                baseForce = 950f, position = impactPoint, radius = DALVEVIKStaticValues.spearSlamRadius,
                 falloffModel = BlastAttack.FalloffModel.None, crit = attack.isCrit,
                 procCoefficient = procCoefficient, damageType = damageType }.Fire();
             Log.Debug($"DALVEVIK spear: slam hit {result.hitCount} targets.");

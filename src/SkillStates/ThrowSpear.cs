@@ -53,15 +53,15 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
             Ray aim = GetAimRay();
             Vector3 origin = motion ? motion.ThrowOrigin : characterBody.corePosition;
             // The aim point is the first bullet-layer hit within 100 m, or 100 m out.
-            Vector3 point = aim.GetPoint(100f);
-            if (Physics.Raycast(aim, out RaycastHit wall, 100f, LayerIndex.CommonMasks.bullet,
+            Vector3 point = aim.GetPoint(DALVEVIKStaticValues.spearThrowRange);
+            if (Physics.Raycast(aim, out RaycastHit wall, DALVEVIKStaticValues.spearThrowRange, LayerIndex.CommonMasks.bullet,
                 QueryTriggerInteraction.Ignore)) point = wall.point;
             // Soft lock: the enemy closest in angle, within 8° and 100 m with line of sight,
             // replaces the aim point.
             BullseyeSearch bullseye = new BullseyeSearch {
                 teamMaskFilter = TeamMask.GetEnemyTeams(GetTeam()),
                 searchOrigin = aim.origin, searchDirection = aim.direction,
-                maxDistanceFilter = 100f, maxAngleFilter = 8f, filterByLoS = true,
+                maxDistanceFilter = DALVEVIKStaticValues.spearThrowRange, maxAngleFilter = 8f, filterByLoS = true,
                 sortMode = BullseyeSearch.SortMode.Angle };
             bullseye.RefreshCandidates();
             HurtBox target = bullseye.GetResults().FirstOrDefault();
@@ -74,7 +74,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
             ProjectileManager.instance.FireProjectile(new FireProjectileInfo {
                 projectilePrefab = DALVEVIKAssets.thrownSpear, owner = gameObject,
                 position = origin, rotation = Util.QuaternionSafeLookRotation(direction.normalized),
-                damage = damageStat * 6.5f, damageTypeOverride = DamageTypeCombo.GenericSecondary,
+                damage = damageStat * DALVEVIKStaticValues.spearThrowDamage, damageTypeOverride = DamageTypeCombo.GenericSecondary,
                 damageColorIndex = DamageColorIndex.Default, crit = RollCrit(), force = 700f });
             Log.Debug("DALVEVIK spear throw: released from the right hand.");
         }

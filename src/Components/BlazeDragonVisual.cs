@@ -18,7 +18,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 		/// These are the contact times in seconds, per style; a chaser takes longer to reach the
 		/// ground.
 		/// </summary>
-		float Contact => chasing ? (radiant ? 3.66f : lightning ? 3.32f : 3.03f) : 1.75f;
+		float Contact => chasing ? (radiant ? DALVEVIKTwinDragonStrike.GoldenImpact : lightning ? DALVEVIKTwinDragonStrike.StormImpact : DALVEVIKTwinDragonStrike.FireImpact) : BlazeDragonImpact.DescentTime;
 		float Entry => chasing ? (radiant ? .48f : lightning ? .35f : .22f) : .21f;
 		static Material scales, belly, horn, gold, stormScales, stormPlates, stormHorns, stormEyes, stroke;
 		static Mesh ellipsoid, spineFin, wing;
@@ -57,7 +57,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			// lives 1.75 + 1.65 = 3.4 s.
 			age += Time.deltaTime; if (age > Contact + 1.65f) { Destroy(gameObject); return; }
 			if (!chasing) DrawRift();
-			float leadIn = chasing ? (radiant ? .93f : lightning ? .84f : 1.03f) : .92f;
+			float leadIn = chasing ? (radiant ? .93f : lightning ? .84f : 1.03f) : BlazeDragonRoar.LeadTime;
 			// The roar fires once, leadIn seconds before contact; for example at 1.75 - .92 = .83
 			// s for a spawned dragon. The age < Contact check keeps a late first frame from
 			// roaring after impact.
@@ -124,7 +124,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			Material hide = chasing || radiant ? art.scales : lightning ? stormScales : scales, weave = chasing || radiant ? art.belly : lightning ? stormPlates : belly, horns = chasing || radiant ? art.horn : lightning ? stormHorns : horn, eye = lightning ? stormEyes : gold;
 			// The chaser serpent is drawn at 2.05 times its size, which ChasePath output
 			// compensates for.
-			serpent = Child(transform, "Articulated dragon"); if (chasing) serpent.localScale = Vector3.one * 2.05f;
+			serpent = Child(transform, "Articulated dragon"); if (chasing) serpent.localScale = Vector3.one * DALVEVIKTwinDragonStrike.DragonSize;
 			// tube is the only per-instance mesh and is destroyed in OnDestroy; the static meshes
 			// are shared.
 			tube = new Mesh { name = "Deforming dragon spine" }; tube.MarkDynamic(); tube.vertices = tubeVertices;
@@ -181,7 +181,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			// Each ring trails the head by a fixed slice of the path, so the tail starts up to .49
 			// (or .32 when chasing) behind in progress and can go negative. The chase path is
 			// divided by 2.05 to cancel the serpent scale set in BuildDragon.
-			for (int i = 0; i < SpineCount; i++) { float lag = i * ((chasing ? .32f : .49f) / (SpineCount - 1f)); backbone[i] = chasing ? ChasePath(progress - lag) / 2.05f : Trajectory(progress - lag); }
+			for (int i = 0; i < SpineCount; i++) { float lag = i * ((chasing ? .32f : .49f) / (SpineCount - 1f)); backbone[i] = chasing ? ChasePath(progress - lag) / DALVEVIKTwinDragonStrike.DragonSize : Trajectory(progress - lag); }
 			for (int ring = 0; ring < SpineCount; ring++) {
 				// The look direction points from the next ring toward the previous one, which is
 				// toward the head; the end rings use one-sided differences.

@@ -157,7 +157,7 @@ internal sealed class DALVEVIKBlazeBurst : MonoBehaviour {
     /// rotation built from the spawn forward vector.
     /// </summary>
     private static Vector3 Direction(Kind kind, float t) {
-        float angle = t * 3.14159265f * 2f;
+        float angle = t * Mathf.PI * 2f;
         float x = Mathf.Cos(angle), y = Mathf.Sin(angle);
         switch (kind) {
             // |sin(3a)| gives six raised lobes, with y from 0.08 to 0.38. The Dome uses ten lobes,

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ObbeZo.Survivors.DALVEVIK.SkillStates;
 using RoR2.UI;
 using TMPro;
 using UnityEngine;
@@ -100,7 +101,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
             float trackFraction;
             if (awakening > 0f) {
                 // Fills as awakening counts down from 2.82 s. For example, 1.41 s left shows half.
-                description = "Awakening"; trackFraction = 1f - awakening / 2.82f; color = lightning ? Ice : Gold;
+                description = "Awakening"; trackFraction = 1f - awakening / IgnitionAwakening.SceneDuration; color = lightning ? Ice : Gold;
             } else if (rank > 0) {
                 description = DALVEVIKTransformation.HasDragonPower(rank)
                     ? string.Format("{0:N0}s  ·  Dragon Convergence", Math.Ceiling(remaining))

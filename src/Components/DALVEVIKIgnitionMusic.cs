@@ -19,8 +19,8 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 			try {
 				cue = DALVEVIKVoice.ReadPcm(path);
 				// Keeps at most 10 s, which is 320000 samples.
-				if (cue.Length > CueSeconds * 32000)
-					Array.Resize(ref cue, CueSeconds * 32000);
+				if (cue.Length > CueSeconds * DALVEVIKVoiceOutput.SampleRate)
+					Array.Resize(ref cue, CueSeconds * DALVEVIKVoiceOutput.SampleRate);
 			} catch (Exception x) when (x is IOException || x is UnauthorizedAccessException) {
 				Log.Warning("DALVEVIK Ignition music could not load: " + x.Message);
 			}
@@ -36,7 +36,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
 				// A time scale near zero counts as the game being paused.
 				paused = Time.timeScale < 0.001f;
 				output.SetPaused(paused);
-				Log.Info(string.Format("DALVEVIK Ignition music started ({0:F2}s).", cue.Length / 32000f));
+				Log.Info(string.Format("DALVEVIK Ignition music started ({0:F2}s).", cue.Length / (float)DALVEVIKVoiceOutput.SampleRate));
 			} catch (Exception x) when (x is InvalidOperationException || x is DllNotFoundException || x is EntryPointNotFoundException) {
 				unavailable = true;
 				// Releases any output that was created before the failure.

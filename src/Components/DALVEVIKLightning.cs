@@ -19,8 +19,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
         private static Material glow;
 
         /// <summary>
-        /// Values travel in EffectData.genericUInt, and Bolt, Impact and Dome send them as literals
-        /// 0, 1 and 2, so this order must not change.
+        /// Values travel in EffectData.genericUInt, so this order must not change.
         /// </summary>
         private enum Pattern : uint { Bolt, Impact, Dome, Discharge }
 
@@ -53,7 +52,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 
         internal static void Bolt(Vector3 origin, Vector3 end, float width = 1f)
         {
-            Spawn(new EffectData { origin = origin, start = end, genericUInt = 0u, scale = width });
+            Spawn(new EffectData { origin = origin, start = end, genericUInt = (uint)Pattern.Bolt, scale = width });
         }
 
         internal static void Discharge(Vector3 origin, Vector3 end, float width)
@@ -63,12 +62,12 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 
         internal static void Impact(Vector3 position, float radius)
         {
-            Spawn(new EffectData { origin = position, genericUInt = 1u, scale = radius });
+            Spawn(new EffectData { origin = position, genericUInt = (uint)Pattern.Impact, scale = radius });
         }
 
         internal static void Dome(Vector3 position)
         {
-            Spawn(new EffectData { origin = position, genericUInt = 2u, scale = DALVEVIKStaticValues.fireDomeRadius });
+            Spawn(new EffectData { origin = position, genericUInt = (uint)Pattern.Dome, scale = DALVEVIKStaticValues.fireDomeRadius });
         }
 
         private static void Spawn(EffectData effect)

@@ -113,8 +113,8 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 		void CastFireball(Limb caster, Limb brace, float side, float phase, float recovery, bool flying)
 		{
 			float charge = Ease(0f, 0.24f, phase);
-			float release = Ease(0.25f, 0.48f, phase);
-			float settle = Ease(0.48f, 0.68f, phase);
+			float release = Ease(0.25f, BlazeFireball.Release, phase);
+			float settle = Ease(BlazeFireball.Release, 0.68f, phase);
 			float weight = charge * recovery;
 			if (!flying && body.characterMotor && body.characterMotor.isGrounded) PlantStance(weight * (0.36f + 0.29f * release), side * 0.05f);
 			// The torso coils 35 degrees away, swings 31 degrees across at release, then settles
@@ -130,10 +130,10 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 
 		void PoseGroundSlam(float phase, float recovery)
 		{
-			float rise = Ease(0f, 0.2f, phase);
-			float charge = Ease(0.2f, 0.45f, phase);
-			float drive = Ease(0.52f, 0.72f, phase);
-			float impact = Ease(0.63f, 0.72f, phase) * recovery;
+			float rise = Ease(0f, BlazeGroundSlam.Lift, phase);
+			float charge = Ease(BlazeGroundSlam.Lift, 0.45f, phase);
+			float drive = Ease(BlazeGroundSlam.Dive, BlazeGroundSlam.Contact, phase);
+			float impact = Ease(0.63f, BlazeGroundSlam.Contact, phase) * recovery;
 			// On the ground the hips crouch during the rise, ease off while charging and drop hard
 			// at impact. In the air the legs tuck instead.
 			if (body.characterMotor && body.characterMotor.isGrounded) PlantStance(Mathf.Max(rise * (1f - charge), impact * 1.47f), 0f);
@@ -164,7 +164,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 
 		void CastDragon(float phase, float recovery, bool flying)
 		{
-			float charge = Ease(0f, 0.3f, phase), blast = Ease(0.11f, 0.37f, phase), snap = Ease(0.33f, 0.59f, phase);
+			float charge = Ease(0f, 0.3f, phase), blast = Ease(0.11f, 0.37f, phase), snap = Ease(0.33f, HeavenlyDragon.Release, phase);
 			float weight = charge * recovery;
 			if (!flying && body.characterMotor && body.characterMotor.isGrounded) PlantStance(weight * (0.46f + 0.41f * snap), 0f);
 			chest.rotation = Quaternion.AngleAxis(Mathf.Lerp(13f, -27f, snap) * weight, model.right) * chest.rotation;
@@ -176,7 +176,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 
 		void CallTwinDragons(float phase, float recovery, bool flying)
 		{
-			float rise = Ease(0f, 0.22f, phase), press = Ease(0.22f, 0.54f, phase), burst = Ease(0.58f, 0.8f, phase);
+			float rise = Ease(0f, 0.22f, phase), press = Ease(0.22f, TwinDragonfall.Release, phase), burst = Ease(0.58f, 0.8f, phase);
 			float weight = rise * recovery;
 			if (!flying && body.characterMotor && body.characterMotor.isGrounded) PlantStance(weight * (0.56f + 0.53f * burst), 0.065f);
 			chest.rotation = Quaternion.AngleAxis((16f - 43f * press + 53f * burst) * weight, model.right) * chest.rotation;
@@ -199,7 +199,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 
 		void CastDome(float phase)
 		{
-			float rise = Ease(0f, 0.4f, phase), hold = Ease(0.4f, 0.61f, phase), weight = rise * (1f - Ease(0.75f, 1f, phase));
+			float rise = Ease(0f, 0.4f, phase), hold = Ease(0.4f, FireDome.Release, phase), weight = rise * (1f - Ease(0.75f, 1f, phase));
 			if (body && body.characterMotor && body.characterMotor.isGrounded) PlantStance(weight * hold * 0.94f, -0.04f);
 			chest.rotation = Quaternion.AngleAxis(Mathf.Lerp(-18f, 29f, hold) * weight, model.right) * chest.rotation;
 			// Only the left arm is posed.
@@ -269,7 +269,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 			if (hammerBlend > 0.001f) {
 				// Step 1 mirrors the swing. Step 2 keeps 34% of the sideways reach and drives
 				// lower.
-				float p = hammerPhase, side = hammerStep == 1 ? -1f : 1f, windup = Ease(0f, 0.31f, p), finish = Ease(0.29f, 0.53f, p), recovery = Ease(0.7f, 1f, p);
+				float p = hammerPhase, side = hammerStep == 1 ? -1f : 1f, windup = Ease(0f, 0.31f, p), finish = Ease(0.29f, LightHammerCombo.Contact, p), recovery = Ease(0.7f, 1f, p);
 				// Aim yaw is taken relative to model forward and limited to 65 degrees either
 				// side. 44% of it turns the grip path.
 				float reach = hammerStep == 2 ? 0.34f : 1f, yaw = Mathf.Clamp(Mathf.DeltaAngle(Mathf.Atan2(model.forward.x, model.forward.z) * Mathf.Rad2Deg, Mathf.Atan2(hammerAim.x, hammerAim.z) * Mathf.Rad2Deg), -65f, 65f);
@@ -587,7 +587,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 			attackBlend = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, slam ? 0.34f : 0.22f, progress)) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.76f, 1f, progress)));
 			// Before 60% a slam stores nothing, so GetSlamImpact still returns the previous
 			// sample's values.
-			if (slam && progress < 0.6f) return;
+			if (slam && progress < DALVEVIKSpearRig.SlamContact) return;
 			Pose swung = spear.Swing(model, progress, step, attackDirection, out float _);
 			swung = SeatSpear(swung);
 			if (slam) SnapSlamToSurface(swung, out slamPoint, out slamNormal);
@@ -626,7 +626,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 			int rank = DALVEVIKTransformation.Rank(body); bool usesLongsword = DALVEVIKWeaponComponent.UsesLongsword(body), usesHammer = DALVEVIKWeaponComponent.UsesLightHammer(body);
 			// The spear shows only in base form with neither alternate weapon, and is hidden from
 			// 39% to 84% of a throw.
-			bool showSpear = rank == 0 && !usesLongsword && !usesHammer && (!throwing || throwPhase < 0.39f || throwPhase >= 0.84f);
+			bool showSpear = rank == 0 && !usesLongsword && !usesHammer && (!throwing || throwPhase < ThrowSpear.ReleasePhase || throwPhase >= 0.84f);
 			if (showSpear != spear.mount.gameObject.activeSelf) spear.mount.gameObject.SetActive(showSpear);
 			bool invisible = characterModel && characterModel.invisibilityCount > 0;
 			bool longswordReady = PresentLongsword(rank == 0 && usesLongsword && !invisible);
@@ -635,7 +635,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
 			// 1.29 seconds.
 			if (bodyState && bodyState.state is IgnitionAwakening awakening) {
 				AnimateAwakening(awakening.SceneAge);
-				blazeAppearance.Present(invisible || awakening.SceneAge < 1.29f ? 0 : rank, false, Vector3.zero, usesLongsword, 0f, usesHammer);
+				blazeAppearance.Present(invisible || awakening.SceneAge < IgnitionAwakening.StepStart ? 0 : rank, false, Vector3.zero, usesLongsword, 0f, usesHammer);
 				return;
 			}
 			// Transformed forms return before any spear, longsword or hammer pose.

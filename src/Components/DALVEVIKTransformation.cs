@@ -220,10 +220,10 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
                 : localUnlockRank = NextRank(localUnlockRank);
             // The end time includes the 2.82 s covered by HiddenInvincibility below, so rank 1
             // ends 12 + 2.82 = 14.82 s after ignition.
-            endsAt = Time.fixedTime + Duration(rank) + 2.82f;
+            endsAt = Time.fixedTime + Duration(rank) + IgnitionAwakening.SceneDuration;
             body.SetBuffCount(DALVEVIKBuffs.ignitionProgress.buffIndex, rank);
             SetActiveRank(rank);
-            body.AddTimedBuff(RoR2.RoR2Content.Buffs.HiddenInvincibility, 2.82f);
+            body.AddTimedBuff(RoR2.RoR2Content.Buffs.HiddenInvincibility, IgnitionAwakening.SceneDuration);
             Log.Info(
                 $"DALVEVIK damage-triggered Ignition rank {rank} at {DamageThreshold:g} damage: {Power(rank):g}x stats for {Duration(rank):g} seconds.");
         }
@@ -296,7 +296,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
                     SwitchForm(rank > 0, true);
                 }
                 activeRank = rank;
-                localEndsAt = rank > 0 ? Time.fixedTime + Duration(rank) + 2.82f : 0f;
+                localEndsAt = rank > 0 ? Time.fixedTime + Duration(rank) + IgnitionAwakening.SceneDuration : 0f;
             }
 
             if (rank > 0 && body.hasEffectiveAuthority && !IsAwakening(body))

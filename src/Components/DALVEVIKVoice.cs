@@ -44,7 +44,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components {
             if (file.Length < 46 || file.Length > 1024 * 1024 || BitConverter.ToUInt32(file, 0) != 0x46464952u ||
                 BitConverter.ToUInt32(file, 8) != 0x45564157u || BitConverter.ToUInt32(file, 12) != 0x20746D66u ||
                 BitConverter.ToInt32(file, 16) != 16 || BitConverter.ToInt16(file, 20) != 1 ||
-                BitConverter.ToInt16(file, 22) != 1 || BitConverter.ToInt32(file, 24) != 32000 ||
+                BitConverter.ToInt16(file, 22) != 1 || BitConverter.ToInt32(file, 24) != DALVEVIKVoiceOutput.SampleRate ||
                 BitConverter.ToInt16(file, 34) != 16 || BitConverter.ToUInt32(file, 36) != 0x61746164u ||
                 BitConverter.ToInt32(file, 40) != file.Length - 44 || (file.Length & 1) != 0)
                 throw new System.IO.IOException("Expected a 32 kHz mono 16-bit PCM WAV.");

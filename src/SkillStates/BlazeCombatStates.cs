@@ -169,9 +169,9 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
                             characterBody,
                             origin,
                             GetAimRay(),
-                            108,
-                            4.2f,
-                            4.1f,
+                            DALVEVIKBlueFireball.Range,
+                            DALVEVIKBlueFireball.Radius,
+                            DALVEVIKBlueFireball.Damage,
                             DamageSource.Primary,
                             RollCrit(),
                             1);
@@ -196,10 +196,10 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
             {
                 origin = center;
             }
-            var target = ray.GetPoint(108);
+            var target = ray.GetPoint(DALVEVIKBlueFireball.Range);
             // Aiming at whatever the crosshair hits within 108 m makes the off-centre hand shot
             // converge on the crosshair.
-            if (Physics.Raycast(ray, out var hit, 108, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(ray, out var hit, DALVEVIKBlueFireball.Range, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.Ignore))
             {
                 target = hit.point;
             }
@@ -219,7 +219,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
                 owner = gameObject,
                 position = origin,
                 rotation = Util.QuaternionSafeLookRotation(dir),
-                damage = damageStat * 4.1f,
+                damage = damageStat * DALVEVIKBlueFireball.Damage,
                 damageTypeOverride = new DamageTypeCombo
                 {
                     damageType = DamageType.IgniteOnHit | DamageType.AOE,
@@ -736,7 +736,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
                 Vector3.up * Mathf.Lerp(0.53f, 0.15f, blend);
             // The return to the entry camera ends at about 2.785 s, just before the 2.82 s scene
             // end.
-            var push = Smooth(2.40f, 2.7849998f, SceneAge);
+            var push = Smooth(2.40f, SceneDuration - 0.035f, SceneAge);
             var offset = focus + Vector3.Slerp(
                 orbit, entryCamera.position - origin - (focus - characterBody.footPosition), push);
             var radial = offset - focus;

@@ -29,9 +29,7 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
                 discharged = true;
                 if (NetworkServer.active)
                 {
-                    // At full charge these equal LongswordArc.FullChargeRadius and
-                    // FullChargeDamage.
-                    float range = Mathf.Lerp(100f, 140f, fraction), radius = Mathf.Lerp(2.7f, 8.5f, fraction), damage = Mathf.Lerp(6.5f, 19.5f, fraction);
+                    float range = Mathf.Lerp(100f, 140f, fraction), radius = Mathf.Lerp(2.7f, LongswordArc.FullChargeRadius, fraction), damage = Mathf.Lerp(6.5f, LongswordArc.FullChargeDamage, fraction);
                     DALVEVIKLightningAttack.Discharge(characterBody, Origin, GetAimRay(), range, radius, damage, DamageSource.Secondary, RollCrit(), Mathf.Lerp(1f, 2.55f, fraction));
                     Log.Debug($"DALVEVIK longsword: Lightning Arc released at {fraction:P0}, radius {radius:F1}m, range {range:F0}m.");
                 }

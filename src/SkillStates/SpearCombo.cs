@@ -35,8 +35,8 @@ namespace ObbeZo.Survivors.DALVEVIK.SkillStates
             // The slam deals double damage, runs 1.04 s, and opens its hit window at 60–67%.
             damageCoefficient = slam ? DALVEVIKStaticValues.spearSlamDamageCoefficient : DALVEVIKStaticValues.spearDamageCoefficient;
             baseDuration = slam ? 1.04f : swingIndex == 0 ? .64f : .67f;
-            attackStartPercentTime = slam ? .60f : .28f;
-            attackEndPercentTime = slam ? .67f : .72f;
+            attackStartPercentTime = slam ? DALVEVIKSpearRig.SlamContact : DALVEVIKSpearRig.HitStart;
+            attackEndPercentTime = slam ? .67f : DALVEVIKSpearRig.HitEnd;
             earlyExitPercentTime = slam ? .90f : .79f;
             attackRecoil = slam ? .85f : .35f;
             hitStopDuration = slam ? .065f : .022f;

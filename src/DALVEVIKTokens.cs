@@ -1,5 +1,6 @@
 using ObbeZo.Modules;
 using ObbeZo.Survivors.DALVEVIK.Components;
+using ObbeZo.Survivors.DALVEVIK.SkillStates;
 using System;
 
 namespace ObbeZo.Survivors.DALVEVIK
@@ -43,20 +44,20 @@ namespace ObbeZo.Survivors.DALVEVIK
             Language.Add(prefix + "PASSIVE_NAME", "Ignition");
             // Values are formatted with the current culture. {0:N0} turns 1000 into "1,000" under
             // English settings. {1:P0} and {2:P0} multiply a fraction by 100, so a rank-one bonus
-            // of 0.05 reads "5%". The rank-10 threshold is a literal here.
+            // of 0.05 reads "5%".
             Language.Add(prefix + "PASSIVE_DESCRIPTION", string.Format(
                 "Deal <style=cIsDamage>{0:N0} damage</style> to enemies to automatically transform. Ignition gains a rank with every activation. Every rank gives regular DALVEVIK +{1:P0} damage and max health and +{2:P0} attack and movement speed for the run. At rank {3}, Ignition gains 50% more damage and Dragon Convergence. Double-tap Jump during Ignition to toggle flight.",
-                1000f, DALVEVIKTransformation.BasePowerBonus(1), DALVEVIKTransformation.BaseSpeedBonus(1), 10));
+                DALVEVIKTransformation.DamageThreshold, DALVEVIKTransformation.BasePowerBonus(1), DALVEVIKTransformation.BaseSpeedBonus(1), DALVEVIKTransformation.DragonPowerRank));
 
             Language.Add(prefix + "PRIMARY_SLASH_NAME", "Spear Combo");
-            // Whole-valued floats print without decimals in interpolation, so 280f shows as "280"
-            // and {10f:g} as "10".
+            // Whole-valued floats print without decimals in interpolation, so 2.8 × 100 shows as
+            // "280" and the 10-meter radius as "10".
             Language.Add(prefix + "PRIMARY_SLASH_DESCRIPTION", $"<style=cIsUtility>Agile.</style>" +
-$"Cut from each shoulder for <style=cIsDamage>{280f}% damage</style> per cut, then slam for <style=cIsDamage>{560f}% damage</style> in a {10f:g}-meter radius.");
+$"Cut from each shoulder for <style=cIsDamage>{DALVEVIKStaticValues.spearDamageCoefficient * 100f}% damage</style> per cut, then slam for <style=cIsDamage>{DALVEVIKStaticValues.spearSlamDamageCoefficient * 100f}% damage</style> in a {DALVEVIKStaticValues.spearSlamRadius:g}-meter radius.");
 
             Language.Add(prefix + "LONGSWORD_NAME", "Longsword");
             Language.Add(prefix + "LONGSWORD_DESCRIPTION", string.Format("Equip the longsword and change Ignition to lightning. Sweep twice for <style=cIsDamage>{0:g}% damage per cut</style>, then fire a {1:g}-meter lightning blast for <style=cIsDamage>{2:g}% damage</style>.",
-                225f, 38f, 419.99997f));
+                LongswordCombo.SlashDamage * 100f, LongswordCombo.DischargeRange, LongswordCombo.DischargeDamage * 100f));
 
             Language.Add(
                 prefix + "SECONDARY_SPEAR_NAME", "Spear Throw"
@@ -64,27 +65,27 @@ $"Cut from each shoulder for <style=cIsDamage>{280f}% damage</style> per cut, th
             Language.Add(
                 prefix + "SECONDARY_SPEAR_DESCRIPTION", 
                 $"<style=cIsUtility>Agile.</style>" +
-                $"Hurl the spear end over end for <style=cIsDamage>{650f}% damage</style> on impact."
+                $"Hurl the spear end over end for <style=cIsDamage>{DALVEVIKStaticValues.spearThrowDamage * 100f}% damage</style> on impact."
                 );
 
             Language.Add(prefix + "LONGSWORD_ARC_NAME", "Lightning Arc");
             // The full-charge figure is three times the tap figure: 650 × 3 = 1950. N0 adds a
             // group separator, which gives "1,950".
             Language.Add(prefix + "LONGSWORD_ARC_DESCRIPTION", string.Format("Hold to charge and release to fire. The bolt grows in size, reach, and damage as you charge. A tap deals <style=cIsDamage>{0:N0}% damage</style>. Holding for {1:g} seconds deals <style=cIsDamage>{2:N0}% damage</style> in an {3:g}-meter radius.",
-                650f, 2f,
-                1950f, 8.5f));
+                650f, LongswordArc.FullChargeTime,
+                LongswordArc.FullChargeDamage * 100f, LongswordArc.FullChargeRadius));
 
             Language.Add(prefix + "UTILITY_ROLL_NAME", "Roll");
             Language.Add(prefix + "UTILITY_ROLL_DESCRIPTION", "Roll a short distance, gaining <style=cIsUtility>300 armor</style>. <style=cIsUtility>You cannot be hit during the roll.</style>");
 
             Language.Add(prefix + "SPECIAL_FIREDOME_NAME", "Fire Dome");
-            // {0} has no format specifier, so 450f prints as "450".
+            // {0} has no format specifier, so 4.5 × 100 prints as "450".
             Language.Add(prefix + "SPECIAL_FIREDOME_DESCRIPTION", string.Format(
                 "Erupt for <style=cIsDamage>{0}% damage</style> and raise a {1:g}-meter dome for {2:g} seconds. The dome ignites other characters, including allies. DALVEVIK is immune.",
-                450f, 20f, 7f));
+                DALVEVIKStaticValues.fireDomeEruptionDamage * 100f, DALVEVIKStaticValues.fireDomeRadius, DALVEVIKStaticValues.fireDomeDuration));
 
             Language.Add(prefix + "BLAZE_FIREBALL_NAME", "Blue Fireball");
-            Language.Add(prefix + "BLAZE_FIREBALL_DESCRIPTION", string.Format("Hurl blue fireballs from alternating hands. Each fireball bursts for <style=cIsDamage>{0:g}% damage</style> and ignites enemies.", 410f));
+            Language.Add(prefix + "BLAZE_FIREBALL_DESCRIPTION", string.Format("Hurl blue fireballs from alternating hands. Each fireball bursts for <style=cIsDamage>{0:g}% damage</style> and ignites enemies.", DALVEVIKBlueFireball.Damage * 100f));
             Language.Add(prefix + "BLAZE_SLAM_NAME", "Falling Ember");
             // Damage numbers in this and the following descriptions are literal text. Nothing here
             // reads them from the skill states, so a balance change must be copied into the string
@@ -100,7 +101,7 @@ $"Cut from each shoulder for <style=cIsDamage>{280f}% damage</style> per cut, th
             Language.Add(prefix + "LONGSWORD_DOME_NAME", "Lightning Dome");
             Language.Add(prefix + "LONGSWORD_DOME_DESCRIPTION", string.Format(
                 "Raise a {0:g}-meter dome for {1:g} seconds. Its expanding edge shocks enemies and lightning keeps striking inside.",
-                20f, 7f));
+                DALVEVIKStaticValues.fireDomeRadius, DALVEVIKStaticValues.fireDomeDuration));
             Language.Add(prefix + "STORM_BOLT_NAME", "Lightning Blast");
             Language.Add(prefix + "STORM_BOLT_DESCRIPTION", "Fire blasts of lightning from alternating hands for <style=cIsDamage>410% damage</style> in the impact area.");
             Language.Add(prefix + "STORM_SLAM_NAME", "Thunder Slam");
@@ -115,14 +116,14 @@ $"Cut from each shoulder for <style=cIsDamage>{280f}% damage</style> per cut, th
                 );
             Language.Add(
                 prefix + "HAMMER_DESCRIPTION",
-                $"Slam from each shoulder for 365% damage in a {14f:g}-meter radius, then smash the ground for 880% in a {24f:g}-meter radius. A wide wave of light travels forward for 475% damage."
+                $"Slam from each shoulder for 365% damage in a {LightHammerCombo.SlamRadius:g}-meter radius, then smash the ground for 880% in a {LightHammerCombo.FinisherRadius:g}-meter radius. A wide wave of light travels forward for 475% damage."
                 );
             Language.Add(prefix + "HAMMER_ARC_NAME", "Sun Arc");
             Language.Add(prefix + "HAMMER_ARC_DESCRIPTION", "Swing the hammer to fire a piercing flash of light for 530% damage.");
             Language.Add(prefix + "LIGHT_DOME_NAME", "Radiant Dome");
             Language.Add(prefix + "LIGHT_DOME_DESCRIPTION", string.Format(
                 "Raise a {0:g}-meter dome of light for {1:g} seconds. Its expanding edge stuns enemies and light keeps striking inside.",
-                60f, 7f));
+                DALVEVIKStaticValues.radiantDomeRadius, DALVEVIKStaticValues.fireDomeDuration));
             Language.Add(prefix + "DRAGON_POWER_NAME", "Dragon Convergence");
             Language.Add(prefix + "DRAGON_POWER_DESCRIPTION", "Command the fire, lightning, and golden dragons to dive at the aimed area in sequence. Each dragon strikes for <style=cIsDamage>2,200% damage</style> in a radius that grows with Ignition rank.");
 

@@ -131,7 +131,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
             var blade = BladePosition(pose) - heel;
             hitBox.position = heel + blade * .71f;
             hitBox.rotation = Quaternion.LookRotation(blade, model.up);
-            hitBox.localScale = new Vector3(.66f, HitEnd, blade.magnitude / model.lossyScale.z * .69f);
+            hitBox.localScale = new Vector3(.66f, .72f, blade.magnitude / model.lossyScale.z * .69f);
         }
 
         /// <summary>

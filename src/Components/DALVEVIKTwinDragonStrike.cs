@@ -99,7 +99,7 @@ namespace ObbeZo.Survivors.DALVEVIK.Components
             if (hitIndex == 0 && age >= MoonImpact)
             {
                 hitIndex++;
-                Hit("moon", transform.position, MoonBlast, MoonRadius, DamageType.Stun1s, 140f);
+                Hit("moon", transform.position, MoonBlast, 24f, DamageType.Stun1s, 140f);
             }
             if (hitIndex == 1 && age >= FireImpact)
             {
